@@ -1,0 +1,26 @@
+namespace Capture.Data;
+
+/// <summary>The data a new complete version of an existing capture should carry: the new image
+/// file, the edit sidecar facts, the lineage pointers, the image dimensions, and an optional
+/// summary.</summary>
+public sealed record NewVersion(
+    long Cid,                          // the base capture whose image was copied
+    int VersionNo,                     // version number of the new version
+    int ParentVersion,                 // version this was edited from
+    Guid DeviceId,                     // this machine's install GUID
+    DateTimeOffset CreatedAt,
+    long RootId,                       // original capture's CID (lineage root)
+    string RelativeDirectory,          // folder relative to ImageOutputFolder — base's folder
+    string ImageFileName,
+    long ImageSize,
+    byte[] ImageSha256,
+    DateTime ImageLastWriteUtc,
+    string VersionsRelativeDirectory,  // versions folder relative to ImageOutputFolder
+    string EditFileName,
+    long EditSize,
+    byte[] EditSha256,
+    DateTime EditLastWriteUtc,
+    bool PreviousImageMovedToVersions, // base file now lives in the versions folder
+    int Width,
+    int Height,
+    string? Summary);

@@ -1,0 +1,12 @@
+namespace Capture.Domain;
+
+/// <summary>
+/// 格付規則の照会。条文は RULES.md「1. 格付」。
+/// </summary>
+public static class ClassificationRules
+{
+    /// <summary>
+    /// Compares underlying enum values, so every member numbered at or above Internal qualifies.
+    /// </summary>
+    public static bool RequiresProtectedRoot(this Classification c) => c >= Classification.Internal;
+}
