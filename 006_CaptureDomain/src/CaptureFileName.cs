@@ -21,7 +21,7 @@ public sealed partial record CaptureFileName(
 
     public static CaptureFileName ForImage(
         DateTime createdLocal, CaptureKind kind, string deviceCode, string projectCode,
-        CaptureId id, int version, string extension)
+        CaptureId id, int version = 1, string extension = "png")
     {
         // Sub-second ticks are dropped and the extension lowercased so that ToString output parses
         // back through TryParse to an equal name.

@@ -32,7 +32,7 @@ public readonly record struct CaptureId
     {
         if (bytes.Length != 16)
             throw new ArgumentException("Capture IDは16バイトです。", nameof(bytes));
-        return new CaptureId(new Guid(bytes, bigEndian: true));
+        return new CaptureId(Compat.GuidFromBigEndian(bytes));
     }
 
     public static bool TryParseFileToken(string text, out CaptureId id)

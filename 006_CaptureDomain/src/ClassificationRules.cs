@@ -6,7 +6,7 @@ namespace Capture.Domain;
 public static class ClassificationRules
 {
     /// <summary>
-    /// Compares underlying enum values, so every member numbered at or above Internal qualifies.
+    /// Compares underlying enum values, so every member numbered at or above Confidential qualifies.
     /// </summary>
-    public static bool RequiresProtectedRoot(this Classification c) => c >= Classification.Internal;
+    public static bool RequiresProtectedRoot(this Classification c) => c >= Classification.Confidential;
 }

@@ -105,6 +105,6 @@ public static class CommandInfo
 
     /// <summary>The mode that the name stands for, ignoring case. Returns null when the name is
     /// none of the modes.</summary>
-    public static PocCommand? FromCliName(string name) =>
+    public static PocCommand? FromCliName(string? name) =>
         All.FirstOrDefault(e => string.Equals(e.CliName, name, StringComparison.OrdinalIgnoreCase))?.Command;
 }

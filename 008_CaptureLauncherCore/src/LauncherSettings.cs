@@ -198,7 +198,7 @@ public sealed class LauncherSettings
                 // unchanged when applied.
                 var values = po["values"] as JsonObject ?? new JsonObject();
                 s.UserPresets.Add(new UserPreset(name!, cmdName!,
-                    new Dictionary<string, JsonNode?>(values.Select(kv => KeyValuePair.Create(kv.Key, kv.Value?.DeepClone())))));
+                    values.ToDictionary(kv => kv.Key, kv => kv.Value?.DeepClone())));
             }
         }
         return s;
