@@ -73,7 +73,7 @@ public sealed class PortableFileSystem : IPlatformFileSystem
         {
             // An existing link or a foreign-owned folder is refused before its permissions are
             // touched.
-            if (info.LinkTarget is not null || (info.Attributes & FileAttributes.ReparsePoint) != 0)
+            if ((info.Attributes & FileAttributes.ReparsePoint) != 0)
                 throw new RootNotAllowedException("作業用フォルダが再解析ポイント（リンク）です: " + path);
             if (_foreignOwned.Contains(Normalize(path)))
                 throw new RootNotAllowedException("作業用フォルダの所有者が現在の利用者ではありません: " + path);
@@ -86,7 +86,7 @@ public sealed class PortableFileSystem : IPlatformFileSystem
         }
         else
         {
-            Directory.CreateDirectory(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            Directory.CreateDirectory(path);
             // 既存でも緩い権限が残っていたら直す
             File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         }

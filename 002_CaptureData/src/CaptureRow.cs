@@ -31,7 +31,7 @@ public sealed record CaptureRow(
     string FileState,
     Classification Classification,
     /// <summary>The raw <c>captures.meta</c> JSON column — see <see cref="CaptureRecord.Meta"/>.</summary>
-    string? CaptureMeta,
+    string? CaptureMetaJson,
     /// <summary>
     /// The capture's project id — <see cref="Capture.Domain.ProjectScope.General"/> for
     /// General-project captures. docs/library-projects-scope-design.md §5.2.

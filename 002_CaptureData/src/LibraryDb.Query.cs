@@ -112,7 +112,7 @@ LEFT JOIN roots r ON r.root_id = f.root_id";
         cmd.Parameters.AddWithValue("$id", rootId);
         using var r = cmd.ExecuteReader();
         if (!r.Read()) return null;
-        return new RootRecord(r.GetInt64(0), new Guid((byte[])r[1], bigEndian: true), r.GetString(2), r.GetInt64(3) != 0);
+        return new RootRecord(r.GetInt64(0), Compat.GuidFromBigEndian((byte[])r[1]), r.GetString(2), r.GetInt64(3) != 0);
     }
 
     /// <summary>選択行（プロジェクト変更・削除の対象。仕様 §4.3）。</summary>
@@ -159,7 +159,7 @@ LEFT JOIN roots r ON r.root_id = f.root_id";
                 FileState: r.GetString(14),
                 Classification: (Classification)r.GetInt32(15),
                 CaptureMetaJson: Str(r, 16),
-                ProjectId: new Guid((byte[])r[17], bigEndian: true),
+                ProjectId: Compat.GuidFromBigEndian((byte[])r[17]),
                 ProjectName: r.GetString(18),
                 DeletedAt: r.IsDBNull(19) ? (DateTimeOffset?)null : DateTimeOffset.FromUnixTimeMilliseconds(r.GetInt64(19)),
                 RootId: r.IsDBNull(20) ? (long?)null : r.GetInt64(20),

@@ -227,7 +227,7 @@ public sealed partial class LibraryDb : IDisposable
         cmd.CommandText = "SELECT device_id, device_code FROM devices WHERE is_self = 1;";
         using var r = cmd.ExecuteReader();
         if (!r.Read()) return null;
-        return (new Guid((byte[])r[0], bigEndian: true), r.GetString(1));
+        return (Compat.GuidFromBigEndian((byte[])r[0]), r.GetString(1));
     }
 
     /// <summary>未分類プロジェクト。無ければ作る（仕様 §4.1, §4.5）。</summary>
@@ -239,7 +239,7 @@ public sealed partial class LibraryDb : IDisposable
             find.CommandText = "SELECT project_id FROM projects WHERE short_code = $c;";
             find.Parameters.AddWithValue("$c", "00000");
             if (find.ExecuteScalar() is byte[] b)
-                return new Guid(b, bigEndian: true);
+                return Compat.GuidFromBigEndian(b);
         }
 
         var id = Guid.CreateVersion7(now);

@@ -90,7 +90,7 @@ public static class RegionMath
     /// <summary>
     /// Z 順候補からの窓ヒット。zOrdered は前面優先。候補なしは null。
     /// </summary>
-    public static WindowCandidate WindowAt(PointI p, IReadOnlyList<WindowCandidate> zOrdered)
+    public static WindowCandidate? WindowAt(PointI p, IReadOnlyList<WindowCandidate> zOrdered)
         => zOrdered.FirstOrDefault(w => w.Bounds.Contains(p));
 
     public static MonitorCandidate MonitorAt(PointI p, IReadOnlyList<MonitorCandidate> monitors)

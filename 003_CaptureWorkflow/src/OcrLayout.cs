@@ -9,7 +9,7 @@ public static class OcrLayout
     /// Never throws on malformed JSON: empty, whitespace, non-array or unparsable input returns an
     /// empty list.
     /// </summary>
-    public static IReadOnlyList<OcrLine> Parse(string json)
+    public static IReadOnlyList<OcrLine> Parse(string? json)
     {
         if (string.IsNullOrWhiteSpace(json)) return Array.Empty<OcrLine>();
         try

@@ -73,7 +73,7 @@ public sealed record AppSettings
     /// Each call builds a new dictionary, so a caller can change it without touching the presets.
     /// </summary>
     public static Dictionary<HotkeyAction, string> DefaultHotkeys() =>
-        HotkeyPresets.A.ToDictionary(kv => kv.Key, kv => kv.Value.ToString());
+        HotkeyPresets.NewCapturePreferred.ToDictionary(kv => kv.Key, kv => kv.Value.ToString());
 
     /// <summary>Parsed gestures; unparseable entries map to the default gesture value.</summary>
     public IReadOnlyDictionary<HotkeyAction, HotkeyGesture> ParsedHotkeys()

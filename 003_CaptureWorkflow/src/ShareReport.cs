@@ -1,3 +1,5 @@
+using Capture.Domain;
+
 namespace Capture.Workflow;
 
 /// <summary>
@@ -118,7 +120,7 @@ public static class ShareCheck
 
             // Relies on the enum order, so Confidential and every level above it count as
             // confidential.
-            var confidential = item.Classification >= DisclosureLevel.Confidential;
+            var confidential = item.Classification >= Classification.Confidential;
             // Images with no findings that are not confidential are left out, so Issues holds only
             // images worth a warning.
             if (kinds.Count > 0 || confidential)

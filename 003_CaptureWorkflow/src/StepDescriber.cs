@@ -53,7 +53,7 @@ public static partial class StepDescriber
     public static string Describe(StepAction action, StepElement? element,
         string? appName = null)
     {
-        if (action == StepAction.Screen) return "この画面を確認します。";
+        if (action == StepAction.TypePhrase) return "この画面を確認します。";
 
         // A password field's name is blanked, and the password return below comes before any
         // role-specific text.

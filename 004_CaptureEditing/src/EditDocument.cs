@@ -56,6 +56,6 @@ public sealed record EditDocument
     public bool HasEdits => Items.Count > 0 || Crop != null || !Finish.IsNone;
 
     /// <summary>原寸の原本から注釈セッションを始める（注釈なし）。</summary>
-    public static EditDocument ForImage(string captureId, int width, int height, string sha256)
+    public static EditDocument ForImage(string captureId, int width, int height, string? sha256)
         => new() { Base = new BaseImageRef(captureId, 1, width, height, sha256) };
 }
