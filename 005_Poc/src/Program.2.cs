@@ -124,7 +124,7 @@ static class Commands
                     try
                     {
                         var grab = capturer.CaptureMonitor(monitor);
-                        rows.Add(s.SaveAndRegister("bench", capturer, monitor, grab, CaptureKind.PrtScnFullScreen, o.Png));
+                        rows.Add(s.SaveAndRegister("bench", capturer, monitor, grab, CaptureKind.Full, o.Png));
                     }
                     catch (Exception ex)
                     {
@@ -198,7 +198,7 @@ static class Commands
         try
         {
             var grab = capturer.CaptureMonitor(monitor);
-            row = s.SaveAndRegister("border", capturer, monitor, grab, CaptureKind.PrtScnFullScreen, o.Png);
+            row = s.SaveAndRegister("border", capturer, monitor, grab, CaptureKind.Full, o.Png);
         }
         catch (Exception ex)
         {
@@ -304,7 +304,7 @@ static class Commands
                     // Measured from receipt of the message, not from the key press; the
                     // key-to-message gap is reported separately.
                     var toAcquire = sw.Elapsed.TotalMilliseconds;
-                    var row = s.SaveAndRegister($"hotkey:{key.Label}", capturer, monitor, grab, CaptureKind.PrtScnFullScreen, o.Png);
+                    var row = s.SaveAndRegister($"hotkey:{key.Label}", capturer, monitor, grab, CaptureKind.Full, o.Png);
                     Console.WriteLine($"  {key.Label}: キー→受信 {keyToMessage}ms、受信→取得 {toAcquire:F0}ms、受信→保存完了 {sw.Elapsed.TotalMilliseconds:F0}ms  {Path.GetFileName(row.Save.FinalPath)}");
                     s.WriteNote("hotkey-latency", capturer.Name, $"{key.Label} key_to_msg={keyToMessage} msg_to_acquire={toAcquire:F0} msg_to_saved={sw.Elapsed.TotalMilliseconds:F0}");
                 }

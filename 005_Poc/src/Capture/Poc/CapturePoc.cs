@@ -5,6 +5,7 @@ using System.Text.Json.Serialization;
 using Capture.Data;
 using Capture.Imaging;
 using Capture.Storage;
+using SharpGen.Runtime;
 using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
@@ -114,7 +115,7 @@ internal static class TextureReader
         {
             ID3D11DeviceContext context = device.ImmediateContext;
             context.CopyResource(staging, texture);
-            MappedSubresource map = context.Map(staging, 0, MapMode.Read, MapFlags.None);
+            MappedSubresource map = context.Map(staging, 0, MapMode.Read, Vortice.Direct3D11.MapFlags.None);
             try
             {
                 int w = (int)desc.Width;
@@ -161,7 +162,7 @@ internal static class TextureReader
         throw new InvalidOperationException($"モニタ {m.DeviceName} を出力に持つアダプタが見つかりません。");
     }
 
-    public static ID3D11Device CreateDevice(IDXGIAdapter1 adapter)
+    public static ID3D11Device CreateDevice(IDXGIAdapter1? adapter)
     {
         // When an adapter is passed, D3D11 requires DriverType.Unknown; Hardware is only valid
         // with a null adapter.
@@ -170,7 +171,7 @@ internal static class TextureReader
             adapter is null ? DriverType.Hardware : DriverType.Unknown,
             DeviceCreationFlags.BgraSupport,
             new[] { FeatureLevel.Level_11_0 },
-            out ID3D11Device device);
+            out ID3D11Device? device);
         if (r.Failure || device is null)
         {
             throw new InvalidOperationException($"D3D11デバイスを作れません: {r}");
@@ -206,7 +207,7 @@ internal sealed class DdaCapturer : ICapturer
             {
                 tried = i;
                 Result r = dup.AcquireNextFrame(200, out OutduplFrameInfo info, out IDXGIResource resource);
-                if (r.Code == ResultCode.WaitTimeout.Code)
+                if (r.Code == Vortice.DXGI.ResultCode.WaitTimeout.Code)
                 {
                     continue;
                 }

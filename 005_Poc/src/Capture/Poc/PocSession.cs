@@ -46,7 +46,7 @@ internal sealed class PocSession : IDisposable
         ProtectedRoot = NormalRoot + "-private";
         App = new AppPaths(Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CaptureApp-PoC"));
-        FileSystem = new WindowsFileSystem();
+        FileSystem = OperatingSystem.IsWindows() ? new WindowsFileSystem() : new PortableFileSystem();
 
         // アプリのDBをそのまま使う。機体IDも同じものを返すので、台帳が他の
         // 道具で別人に化けない。
@@ -72,7 +72,7 @@ internal sealed class PocSession : IDisposable
     public string NormalRoot { get; }
     public string ProtectedRoot { get; }
     public AppPaths App { get; }
-    public WindowsFileSystem FileSystem { get; }
+    public IPlatformFileSystem FileSystem { get; }
     public DeviceIdentity Device { get; }
     public string DeviceNote { get; }
     public LibraryDb Db { get; }
@@ -95,9 +95,9 @@ internal sealed class PocSession : IDisposable
             // Both roots must be set up before the saver is built, because it needs both library
             // ids. If the protected root fails, the normal root is already set up but no saver
             // exists.
-            _normalLibrary = RootSetup.Initialize(NormalRoot, Device.DeviceCode, protectedKnown: false,
+            _normalLibrary = RootSetup.Initialize(NormalRoot, Device.DeviceCode, isProtected: false,
                 App, FileSystem).LibraryId;
-            _protectedLibrary = RootSetup.Initialize(ProtectedRoot, Device.DeviceCode, protectedKnown: true,
+            _protectedLibrary = RootSetup.Initialize(ProtectedRoot, Device.DeviceCode, isProtected: true,
                 App, FileSystem).LibraryId;
         }
         catch (Exception ex) when (ex is RootNotAllowedException or InvalidDataException or IOException
@@ -107,8 +107,8 @@ internal sealed class PocSession : IDisposable
             return ex.Message;
         }
         _saver = new CaptureSaver(new SaveContext(
-            Normal: new RootBinding(NormalRoot, _normalLibrary),
-            Protected: new RootBinding(ProtectedRoot, _protectedLibrary),
+            NormalRoot: new RootBinding(NormalRoot, _normalLibrary),
+            ProtectedRoot: new RootBinding(ProtectedRoot, _protectedLibrary),
             Device.DeviceCode, App, FileSystem));
         return null;
     }
@@ -120,7 +120,7 @@ internal sealed class PocSession : IDisposable
         // agree.
         var captured = DateTimeOffset.Now; // ファイル名・DBに使う日時と合わせる（同秒の別連番を防ぐ）
         SaveResult save = Saver.Save(new SaveRequest(grab.Image, kind, ProjectRef.Unclassified,
-            Classification.None, captured, png));
+            Classification.Normal, captured, png));
 
         // Started after Save returns, so db_ms covers only the settings JSON and the database
         // calls; save times come from SaveResult.
@@ -143,18 +143,18 @@ internal sealed class PocSession : IDisposable
             {
                 rootId = Db.EnsureRoot(_normalLibrary, save.RootPath,
                     FileSystem.IsInsideSyncRoot(save.RootPath) ? "onedrive" : "local",
-                    known: false, captured);
+                    isProtected: false, captured);
             }
 
             Db.Register(new RegisterCapture(
-                Id: save.Id, CapturedAt: captured, Kind: kind,
-                CapturingDeviceId: Device.DeviceId, ProjectId: UnclassifiedProjectId,
-                Classification: Classification.None,
+                Id: save.Id, CreatedAt: captured, Kind: kind,
+                DeviceId: Device.DeviceId, ProjectId: UnclassifiedProjectId,
+                Classification: Classification.Normal,
                 Width: grab.Image.Width, Height: grab.Image.Height,
                 RootId: rootId,
                 RelativeDirectory: save.RelativeDirectory, FileName: save.FileName.ToString(),
-                FileSize: save.Size, Sha256: save.Sha256, IsFallback: save.IsFallback,
-                Settings: settings, FileMtimeUtc: save.LastWriteUtc));
+                Size: save.Size, Sha256: save.Sha256, IsFallback: save.IsFallback,
+                CaptureMetaJson: settings, FileLastWriteUtc: save.LastWriteUtc));
             dbResult = save.IsFallback ? "ok（退避中：ファイルの行なし）" : "ok";
         }
         catch (Exception ex)
