@@ -24,9 +24,12 @@ internal static class Program {
         // The mutex is held until Main returns.
         using var mutex = new Mutex(true, MutexName, out var created);
         if (!created) {
-            SendToRunningInstance(args);
+            SendToRunningInstance(args, 1500);
             return 0;
         }
+        // Mono shares no named mutex between processes, so a copy already running there is found
+        // by its pipe instead.
+        if (Type.GetType("Mono.Runtime") is not null && SendToRunningInstance(args, 0)) return 0;
         if (args.Contains("--exit", StringComparer.OrdinalIgnoreCase)) return 0;
 
         AppDomain.CurrentDomain.UnhandledException += (_, e) => Report(e.ExceptionObject as Exception, "UnhandledException", fatal: true);
@@ -39,7 +42,6 @@ internal static class Program {
         };
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
         if (SynchronizationContext.Current is not WindowsFormsSynchronizationContext) {
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         }
@@ -51,7 +53,6 @@ internal static class Program {
         AppServices services;
         try { services = AppServices.Start(); }
         catch (Exception ex) { Report(ex, "Startup", fatal: true); return 1; }
-        Application.SetColorMode(Theme.Resolve(services.Settings.Theme).IsDark ? SystemColorMode.Dark : SystemColorMode.Classic);
 
         var background = args.Contains("--background", StringComparer.OrdinalIgnoreCase);
         _controller = new AppController(services, background);
@@ -65,15 +66,16 @@ internal static class Program {
         return 0;
     }
 
-    private static void SendToRunningInstance(string[] args) {
+    private static bool SendToRunningInstance(string[] args, int timeout) {
         try {
             using var pipe = new NamedPipeClientStream(".", PipeName, PipeDirection.Out);
-            // Waits up to 1500 ms. Failures are ignored, and the second process still returns 0.
-            pipe.Connect(1500);
+            // Waits up to timeout ms. Failures are ignored, and the second process still returns 0.
+            pipe.Connect(timeout);
             // With no arguments, "--library" is sent instead. Arguments are joined with '\n'
             // because the server splits on it and drops empty entries.
             pipe.Write(Encoding.UTF8.GetBytes(string.Join('\n', args.Length == 0 ? new[] { "--library" } : args)));
-        } catch (Exception ex) when (ex is TimeoutException or IOException or UnauthorizedAccessException) { }
+            return true;
+        } catch (Exception ex) when (ex is TimeoutException or IOException or UnauthorizedAccessException) { return false; }
     }
 
     private static void StartPipeServer() {
@@ -85,7 +87,7 @@ internal static class Program {
                         PipeDirection.In,
                         1,
                         PipeTransmissionMode.Byte,
-                        PipeOptions.CurrentUserOnly);
+                        PipeOptions.None);
                     pipe.WaitForConnection();
                     using var buf = new MemoryStream();
                     pipe.CopyTo(buf);

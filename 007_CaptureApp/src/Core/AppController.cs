@@ -105,8 +105,8 @@ internal sealed class AppController : ApplicationContext
 
         if (notify)
         {
-            var taken = results.Where(r => r.Outcome == HotkeyOutcome.Fallback).ToList();
-            var rejected = results.Where(r => r.Outcome == HotkeyOutcome.Rejected).ToList();
+            var taken = results.Where(r => r.Outcome == HotkeyOutcome.TakenByOther).ToList();
+            var rejected = results.Where(r => r.Outcome == HotkeyOutcome.Unavailable).ToList();
             // At most three lines are listed, and Notify cuts the whole text to 250 characters.
             if (taken.Count > 0 || rejected.Count > 0)
                 Notify("一部のキーを置き換えました",
@@ -326,12 +326,12 @@ internal sealed class AppController : ApplicationContext
                 // The monitor under the cursor, cut to the frozen area so the crop stays inside
                 // the bitmap.
                 rect = RegionMath.MonitorAt(cursor, monitors).Bounds.Intersect(frozen.Bounds);
-                kind = CaptureKind.FullScreen;
+                kind = CaptureKind.Full;
             }
             else if (mode is CaptureMode.AllScreens)
             {
                 rect = frozen.Bounds;
-                kind = CaptureKind.FullScreen;
+                kind = CaptureKind.Full;
             }
             else
             {
@@ -354,7 +354,7 @@ internal sealed class AppController : ApplicationContext
                 kind = r.Pick switch
                 {
                     OverlayPick.Window => CaptureKind.Window,
-                    OverlayPick.Monitor => CaptureKind.FullScreen,
+                    OverlayPick.Monitor => CaptureKind.Full,
                     _ => CaptureKind.Region,
                 };
                 // A window picked during the overlay is the real origin (overrides the
@@ -582,7 +582,7 @@ internal sealed class AppController : ApplicationContext
                 Title: string.IsNullOrWhiteSpace(options.Title) ? null : options.Title,
                 SourceApp: recordSource && !string.IsNullOrEmpty(source?.ProcessName) ? source!.ProcessName : null,
                 SourceTitle: recordSource && !string.IsNullOrEmpty(source?.Title) ? source!.Title : null,
-                Scale: scale));
+                DpiScale: scale));
             // The tag is added in the same write as the capture, keyed by its new id.
             if (!string.IsNullOrEmpty(options.Tag)) db.AddTag([id], options.Tag, now);
             return id;
@@ -992,6 +992,8 @@ internal sealed class AppController : ApplicationContext
             }
         }
 
+        // The library window is closed first so that it keeps its placement.
+        _library?.Close();
         // Hidden before disposal so the icon leaves the tray, then hotkeys and services are
         // released before the base exit.
         _tray.Visible = false;

@@ -128,8 +128,9 @@ internal sealed class HotkeyManager : NativeWindow, IDisposable
 
     /// <summary>
     /// Parent -3 is HWND_MESSAGE, which makes this a message-only window that is never shown.
+    /// Mono's WinForms has no message-only windows (it throws on -3): there it is a top-level window never shown.
     /// </summary>
-    public HotkeyManager() => CreateHandle(new CreateParams { Caption = "CaptureHotkeys", Parent = new IntPtr(-3) });
+    public HotkeyManager() => CreateHandle(new CreateParams { Caption = "CaptureHotkeys", Parent = OperatingSystem.IsWindows() ? new IntPtr(-3) : IntPtr.Zero });
 
     public event Action<HotkeyAction>? Pressed;
 
@@ -158,7 +159,7 @@ internal sealed class HotkeyManager : NativeWindow, IDisposable
         foreach (var r in Results)
             if (r.Outcome == HotkeyOutcome.Active)
                 AppLog.Info("hotkey", $"{r.Action} = {r.Active}");
-            else if (r.Outcome == HotkeyOutcome.Substituted)
+            else if (r.Outcome == HotkeyOutcome.TakenByOther)
                 AppLog.Info("hotkey", $"{r.Action} = {r.Active}（{r.Requested} の代わり）");
         return Results;
     }
@@ -184,7 +185,9 @@ internal sealed class HotkeyManager : NativeWindow, IDisposable
     public void Dispose()
     {
         UnregisterAll();
-        DestroyHandle();
+        // Mono's WinForms throws InvalidCastException when it destroys a bare NativeWindow (it
+        // looks for a control behind the handle); the window then goes with the process.
+        try { DestroyHandle(); } catch (InvalidCastException) { }
     }
 }
 
@@ -322,6 +325,9 @@ internal sealed class LibraryService : IDisposable
         }
     }
 
+    /// <summary>読めなければ既定値（参照型なら null）。</summary>
+    public T? Read<T>(Func<LibraryDb, T> f) => Read(f, default!);
+
     public bool Write(Action<LibraryDb> f, bool notify = true)
     {
         if (_db is null || _db.IsReadOnly) return false;
@@ -342,12 +348,11 @@ internal sealed class LibraryService : IDisposable
         return true;
     }
 
-    public T? WriteResult<T>(Func<LibraryDb, T> f, bool notify = true)
+    public T? WriteResult<T>(Func<LibraryDb, T> f, bool notify = true) where T : struct
     {
-        T? result = default;
-        // On failure this returns default, which cannot be told apart from a real default result
-        // for value types.
-        if (!Write(db => { result = f(db); }, notify)) return default;
+        T? result = null;
+        // On failure this returns null, so a failed write is told apart from any real result.
+        if (!Write(db => { result = f(db); }, notify)) return null;
         return result;
     }
 

@@ -34,7 +34,8 @@ internal static class ClipboardService
         try
         {
             data = new DataObject();
-            data.SetImage(bmp);
+            // 写しを渡す。呼び出し側は bmp をすぐ破棄するが、Mono は貼り付けを求められた時に読む
+            data.SetImage(new Bitmap(bmp));
             // The stream is left open because the DataObject holds it as the PNG data.
             var ms = new MemoryStream();
             bmp.Save(ms, ImageFormat.Png);

@@ -169,7 +169,7 @@ internal sealed partial class StepRecorder
         {
             // The id is set first so that the timeout path can find this thread and make it quit.
             _hookThreadId = GetCurrentThreadId();
-            var hook = SetWindowsHookEx(WH_MOUSE_LL, &HookProc, 0, 0);   // dwThreadId=0 → 全体。コールバックはこのスレッドに配送される
+            var hook = SetWindowsHookEx(WH_MOUSE_LL, HookCallback, 0, 0);   // dwThreadId=0 → 全体。コールバックはこのスレッドに配送される
             if (hook == 0)
             {
                 int err = Marshal.GetLastWin32Error();
@@ -221,10 +221,12 @@ internal sealed partial class StepRecorder
 
     // ---------------------------------------------------------------- hook callback (hook thread)
 
-    [UnmanagedCallersOnly]
+    /// <summary>Kept in a static field so the delegate handed to SetWindowsHookEx is never collected.</summary>
+    private static readonly LowLevelMouseProc HookCallback = HookProc;
+
     private static unsafe nint HookProc(int code, nint wParam, nint lParam)
     {
-        // No exception may leave an UnmanagedCallersOnly method, so failures are logged here.
+        // No exception may leave the hook callback into native code, so failures are logged here.
         // CallNextHookEx still runs so that other hooks get the event.
         try
         {

@@ -26,7 +26,7 @@ internal sealed partial class StepRecorder
                 : null;
             // A crop that covers the whole monitor under the click is stored as a monitor capture.
             var kind = step.Crop == RegionMath.MonitorAt(step.Click, ScreenCapture.Monitors()).Bounds
-                ? CaptureKind.Monitor
+                ? CaptureKind.Full
                 : CaptureKind.Region;
             var meta = new Dictionary<string, object>
             {

@@ -152,7 +152,7 @@ internal static class AnnotationRenderer
             g.DrawPath(pen, path);
             if (tail != null) g.DrawPolygon(pen, tail); // Draw stroke before the fill so the outline merges into the tail cleanly.
         }
-        var fill = c.Fill; fill.A = 255; // Callouts are always opaque.
+        var fill = c.Fill.WithAlpha(255); // Callouts are always opaque.
         using (var br = new SolidBrush(ToColor(fill))) { g.FillPath(br, path); if (tail != null) g.FillPolygon(br, tail); }
         if (c.Text.Length > 0)
         {
@@ -203,7 +203,7 @@ internal static class AnnotationRenderer
     /// so the output has the same geometry wherever this is called from (the canvas preview or the final export).</summary>
     private static void DrawRedact(Graphics g, RedactItem x)
     {
-        var c = x.Color; c.A = 255;
+        var c = x.Color.WithAlpha(255);
         using var solid = new SolidBrush(ToColor(c));
         var r = x.Rect;
         // Min/Max accept negative width or height. Floor and Ceiling widen outward, e.g. X 10.4

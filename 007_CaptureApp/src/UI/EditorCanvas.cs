@@ -98,7 +98,7 @@ sealed class EditorCanvas : Control
     /// <summary>
     /// The scale factor is 1.0 at 96 DPI and 1.5 at 144 DPI.
     /// </summary>
-    private float Dpi => DeviceDpi / 96f;
+    private float Dpi => UI.Dpi.Scale(this);
 
     public void FitZoom()
     {
@@ -280,6 +280,46 @@ sealed class EditorCanvas : Control
             var r = new RectangleF(p.X - hs / 2, p.Y - hs / 2, hs, hs);
             g.FillEllipse(handleFill, r);
             g.DrawEllipse(handlePen, r);
+        }
+    }
+
+    protected override void OnPaint(PaintEventArgs e)
+    {
+        var g = e.Graphics;
+        g.Clear(BackColor);
+        EnsureEffects();
+        var a = ViewArea;
+        var dest = ToClient(new RectD(a.X, a.Y, a.Width, a.Height));
+        DrawBase(g, a, dest);
+
+        // 注釈は画像の座標で描く（書き出しと同じ描き方）。画像の外へははみ出さない
+        var state = g.Save();
+        g.SetClip(dest);
+        g.TranslateTransform(_pan.X, _pan.Y);
+        g.ScaleTransform((float)Zoom, (float)Zoom);
+        g.TranslateTransform(-a.X, -a.Y);
+        foreach (var item in Doc.Items)
+        {
+            try
+            {
+                AnnotationRenderer.Draw(g, item);
+                AnnotationRenderer.DrawEffectOutline(g, item, (float)(1 / Zoom));
+            }
+            catch (Exception ex) when (ex is ArgumentException or OverflowException or OutOfMemoryException)
+            {
+                // 描けない注釈は飛ばす。ログは注釈ごとに一度だけ
+                if (_paintErrors.Add(item.Id)) AppLog.Warn("editor", $"注釈を描けません: {item.DisplayName} {ex.GetType().Name}");
+            }
+        }
+        g.Restore(state);
+
+        if (_tool == EditorTool.Crop) DrawCropOverlay(g, dest);
+        DrawSelection(g);
+        if (_drag == DragKind.Rubber)
+        {
+            var r = ToClient(_rubber);
+            using var pen = new Pen(Theme.Current.Accent, 1f) { DashStyle = DashStyle.Dot };
+            g.DrawRectangle(pen, r.X, r.Y, r.Width, r.Height);
         }
     }
 

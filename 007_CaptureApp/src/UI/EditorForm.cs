@@ -380,7 +380,7 @@ internal sealed class EditorForm : Form
         Section("width", "線の太さ", _trkWidth, _lblWidth);
 
         // 塗り
-        var fillRow = new FlowLayoutPanel { AutoSize = true, BackColor = Color.Transparent };
+        var fillRow = new FlowLayoutPanel { AutoSize = true, WrapContents = false, BackColor = Color.Transparent };
         foreach (var (f, label) in new (FillStyle F, string L)[] { (FillStyle.None, "なし"), (FillStyle.Soft, "淡く"), (FillStyle.Solid, "塗る") })
         {
             var fs = f;
@@ -409,7 +409,7 @@ internal sealed class EditorForm : Form
         Section("fill", "塗り", fillRow);
 
         // 矢印の形（先端の向き・線の種類）
-        var headRow = new FlowLayoutPanel { AutoSize = true, BackColor = Color.Transparent };
+        var headRow = new FlowLayoutPanel { AutoSize = true, WrapContents = false, BackColor = Color.Transparent };
         foreach (var (h, label) in new (LineHead H, string L)[] { (LineHead.End, "→"), (LineHead.Both, "↔"), (LineHead.None, "―") })
         {
             var head = h;
@@ -483,7 +483,7 @@ internal sealed class EditorForm : Form
         Section("effect", "隠す強さ", _trkBlock, effectHint);
 
         // 並び・削除
-        var order = new FlowLayoutPanel { AutoSize = true, MaximumSize = new Size(232, 0), BackColor = Color.Transparent };
+        var order = new FlowLayoutPanel { AutoSize = true, MinimumSize = new Size(232, 0), MaximumSize = new Size(232, 0), BackColor = Color.Transparent };
         order.Controls.Add(SmallButton("前面へ", () => _history.Apply(DocumentOps.BringToFront(_canvas.Doc, _canvas.Selection))));
         order.Controls.Add(SmallButton("背面へ", () => _history.Apply(DocumentOps.SendToBack(_canvas.Doc, _canvas.Selection))));
         order.Controls.Add(SmallButton("複製", _canvas.DuplicateSelection));
@@ -493,11 +493,11 @@ internal sealed class EditorForm : Form
         Section("selection", "選んだ図形", order);
 
         // 整列
-        var align = new FlowLayoutPanel { AutoSize = true, MaximumSize = new Size(232, 0), BackColor = Color.Transparent };
+        var align = new FlowLayoutPanel { AutoSize = true, MinimumSize = new Size(232, 0), MaximumSize = new Size(232, 0), BackColor = Color.Transparent };
         foreach (var (mode, label) in new (AlignMode M, string L)[]
         {
-            (AlignMode.Left, "左"), (AlignMode.CenterX, "左右中央"), (AlignMode.Right, "右"),
-            (AlignMode.Top, "上"), (AlignMode.CenterY, "上下中央"), (AlignMode.Bottom, "下"),
+            (AlignMode.Left, "左"), (AlignMode.CenterHorizontal, "左右中央"), (AlignMode.Right, "右"),
+            (AlignMode.Top, "上"), (AlignMode.CenterVertical, "上下中央"), (AlignMode.Bottom, "下"),
         })
         {
             var m = mode;
@@ -657,10 +657,8 @@ internal sealed class EditorForm : Form
             };
             foreach (var sw in _swatches.OfType<SwatchButton>())
             {
-                var c = sw.Color;
-                c.A = 255;
-                var cur = col;
-                cur.A = 255;
+                var c = sw.Color.WithAlpha(255);
+                var cur = col.WithAlpha(255);
                 sw.Checked = c == cur;
             }
 
@@ -795,7 +793,10 @@ internal sealed class EditorForm : Form
             _canvas.Enabled = true;
             if (Form.ActiveForm == this && !IsDisposed) _canvas.Focus();
             UseWaitCursor = false;
+            // 保存の結果の文言を、状態の表示で上書きしない
+            var shown = _lblStatus.Text;
             UpdateCommands();
+            _lblStatus.Text = shown;
         }
     }
 
@@ -916,7 +917,7 @@ internal sealed class EditorForm : Form
                 MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return;
         }
-        var newItems = boxes.Select(b => (AnnotationItem)new RedactItem { Rect = new RectD(b.X, b.Y, b.W, b.H), Color = Palette.Ink }).ToList();
+        var newItems = boxes.Select(b => (AnnotationItem)new RedactItem { Rect = new RectD(b.X, b.Y, b.Width, b.Height), Color = Palette.Ink }).ToList();
         _history.Apply(current with { Items = current.Items.AddRange(newItems) });
         _canvas.Tool = EditorTool.Select;
         _canvas.SelectItems(newItems.Select(i => i.Id));
@@ -1274,10 +1275,10 @@ internal sealed class EditorForm : Form
     /// JSON メタが不正なら null</summary>
     public static string? FallbackPath(CaptureRow row)
     {
-        if (row.CaptureMeta is null) return null;
+        if (row.CaptureMetaJson is null) return null;
         try
         {
-            using var doc = JsonDocument.Parse(row.CaptureMeta);
+            using var doc = JsonDocument.Parse(row.CaptureMetaJson);
             return doc.RootElement.TryGetProperty("fallback_path", out var p) ? p.GetString() : null;
         }
         catch (JsonException) { return null; }

@@ -10,7 +10,7 @@ namespace Capture.App.UI;
 /// </summary>
 internal static class ExportDialog
 {
-    public static void Run(AppController app, IReadOnlyList<CaptureRow> rows, IWin32Window owner)
+    public static void Run(AppController app, IReadOnlyList<CaptureRow> rows, IWin32Window? owner)
     {
         if (rows.Count == 0) return;
         using var dlg = new FolderBrowserDialog { Description = $"{rows.Count} 件を書き出すフォルダ", UseDescriptionForTitle = true, ShowNewFolderButton = true };
@@ -21,14 +21,15 @@ internal static class ExportDialog
         int seq = 0, ok = 0, failed = 0;
         foreach (var row in rows.OrderBy(r => r.CreatedAt))
         {
-            string path = row.ImagePath ?? EditorForm.FallbackPath(row);
+            string? path = row.ImagePath ?? EditorForm.FallbackPath(row);
             // Missing files count as failures but are not logged.
             if (path == null || !System.IO.File.Exists(path)) { failed++; continue; }
             // Counted only after the file is found, so missing captures leave no gaps in the
             // sequence numbers.
             seq++;
             string baseName = ExportNaming.Format(settings.NamingTemplate, new ExportNaming.Fields(row.CreatedAt.LocalDateTime, seq, CaptureTitles.ForExport(row.Title, row.Kind), row.SourceApp));
-            string dest = ExportNaming.MakeUnique(dlg.SelectedPath, baseName, ext, null);
+            // Original keeps the stored file's own extension.
+            string dest = ExportNaming.MakeUnique(dlg.SelectedPath, baseName, settings.Format == ExportFormat.Original ? System.IO.Path.GetExtension(path) : ext, null);
             try
             {
                 // With overwrite off, a file created at dest after its name was chosen throws
@@ -37,7 +38,8 @@ internal static class ExportDialog
                 else
                 {
                     using var bmp = ImageConvert.ToBitmap(ImageConvert.Load(path));
-                    ImageConvert.SaveJpeg(bmp, dest, settings.JpegQuality);
+                    if (settings.Format == ExportFormat.Jpeg) ImageConvert.SaveJpeg(bmp, dest, settings.JpegQuality);
+                    else bmp.Save(dest, System.Drawing.Imaging.ImageFormat.Png);
                 }
                 ok++;
             }

@@ -304,7 +304,7 @@ internal sealed class GuideDialog : ThemedDialog
                             if (IsDisposed) return false;
                             services.Library.Write(db => db.SaveOcr(s.Row.Cid, s.Row.CurrentVersion,
                                 outcome?.Language, outcome is null ? "none" : "Windows.Media.Ocr",
-                                outcome?.Text ?? "", outcome?.WordsJson, DateTimeOffset.Now), requestSync: false);
+                                outcome?.Text ?? "", outcome?.WordsJson, DateTimeOffset.Now), notify: false);
                             json = outcome?.WordsJson ?? "[]";
                             current = true;
                         }

@@ -143,7 +143,9 @@ internal sealed class SettingsForm : Form
     private void Number(string label, int value, int min, int max, string unit, Action<int> set)
     {
         var row = new FlowLayoutPanel { AutoSize = true, BackColor = Color.Transparent, Margin = new Padding(0, 6, 0, 6) };
-        row.Controls.Add(new ThemedLabel { Text = label, Margin = new Padding(0, 6, 12, 0), AutoSize = false, Width = 170 });
+        // A minimum width rather than a fixed one, so the height follows the text (Mono draws no line that
+        // does not fit, as in "JPEG の品質").
+        row.Controls.Add(new ThemedLabel { Text = label, Margin = new Padding(0, 6, 12, 0), MinimumSize = new Size(170, 0) });
         // NumericUpDown throws if Value falls outside Minimum..Maximum, so a stored value out of
         // range is clamped. For example, 0 with range 2..30 shows as 2. The clamped value is saved
         // only if the user changes the box.
@@ -178,7 +180,7 @@ internal sealed class SettingsForm : Form
 
         Heading("見た目", "画面の配色。Windows の設定（アプリのモード）に合わせることもできます。");
         Choice(
-            "テーマ", [(ThemePreference.FollowSystem, "Windows に合わせる"), (ThemePreference.Light, "ライト"), (ThemePreference.Dark, "ダーク")],
+            "テーマ", [(ThemePreference.System, "Windows に合わせる"), (ThemePreference.Light, "ライト"), (ThemePreference.Dark, "ダーク")],
             settings.Theme,
             value =>
             {
@@ -200,7 +202,7 @@ internal sealed class SettingsForm : Form
         });
 
         Heading("撮影の後", "撮った画像は、どれを選んでも自動で保存されます。");
-        Choice("撮影の後に", [(AfterCaptureAction.Preview, "右下に小さなプレビューを出す"), (AfterCaptureAction.OpenEditor, "すぐにエディタを開く"), (AfterCaptureAction.SaveOnly, "何も出さない（保存とコピーだけ）")],
+        Choice("撮影の後に", [(AfterCaptureAction.ShowPreview, "右下に小さなプレビューを出す"), (AfterCaptureAction.OpenEditor, "すぐにエディタを開く"), (AfterCaptureAction.Silent, "何も出さない（保存とコピーだけ）")],
             settings.AfterCapture, v => Set(x => x with { AfterCapture = v }));
         Number("プレビューを出す時間", settings.PreviewSeconds, 2, 30, "秒（マウスが乗っている間は消えません）", v => Set(x => x with { PreviewSeconds = v }));
         Check("撮った画像をクリップボードにもコピーする", settings.CopyToClipboard, v => Set(x => x with { CopyToClipboard = v }));
@@ -287,9 +289,9 @@ internal sealed class SettingsForm : Form
 
     private void ChangeRoot()
     {
-        using var dlg = new FolderBrowserDialog { Description = "新しい保存先のフォルダ", UseDescriptionForTitle = true, ShowNewFolderButton = true };
+        using var dlg = new FolderBrowserDialog { Description = "新しい保存先のフォルダ", ShowNewFolderButton = true };
         if (dlg.ShowDialog(this) != DialogResult.OK) return;
-        var check = RootSetup.Check(dlg.SelectedPath, allowUncPath: false, Services.Paths, Services.FileSystem);
+        var check = RootSetup.Check(dlg.SelectedPath, isProtected: false, Services.Paths, Services.FileSystem);
         if (!check.Allowed)
         {
             MessageBox.Show(this, "このフォルダは保存先にできません。\n\n" + check.Reason, "保存先", MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -330,7 +332,9 @@ internal sealed class SettingsForm : Form
 
         foreach (var action in Enum.GetValues<HotkeyAction>())
         {
-            var label = new ThemedLabel { Text = HotkeyActionInfo.Label(action), Margin = new Padding(0, 8, 16, 0), AutoSize = false, Width = 220 };
+            // A fixed width with AutoSize off keeps the height of the default font, and Mono then draws no line
+            // that does not fit (the "（OCR）" label); a minimum width keeps the column and lets the height follow.
+            var label = new ThemedLabel { Text = HotkeyActionInfo.Label(action), Margin = new Padding(0, 8, 16, 0), MinimumSize = new Size(220, 0) };
             table.Controls.Add(label);
             var box = new TextBox { Text = Services.Settings.Hotkeys.GetValueOrDefault(action, ""), Width = 200, ReadOnly = true, Cursor = Cursors.Hand, BorderStyle = BorderStyle.FixedSingle };
             box.KeyDown += (_, e) =>
@@ -354,7 +358,7 @@ internal sealed class SettingsForm : Form
             // be recorded, instead of moving focus.
             box.PreviewKeyDown += (_, e) => e.IsInputKey = true;
             table.Controls.Add(box);
-            var state = new ThemedLabel { Muted = true, Font = Theme.Caption, Margin = new Padding(12, 8, 0, 0) };
+            var state = new ThemedLabel { Muted = true, Font = Theme.Caption, Margin = new Padding(12, 8, 0, 0), MaximumSize = new Size(180, 0) };
             table.Controls.Add(state);
             boxes[action] = box;
             states[action] = state;
@@ -382,7 +386,7 @@ internal sealed class SettingsForm : Form
                 // Settings are saved before registration is attempted. The status column is then
                 // rebuilt from what registration actually reports.
                 Set(x => x with { Hotkeys = map, HotkeyFallback = fallback.Checked });
-                RefreshStates(_app.ApplyHotkeys(interactive: false));
+                RefreshStates(_app.ApplyHotkeys(notify: false));
             }, ButtonKind.Primary),
             Button("PrtScn 系に戻す", "\uE777", () =>
             {
@@ -472,7 +476,7 @@ internal sealed class SettingsForm : Form
         // Splitting on both CR and LF leaves an empty entry between them, which RemoveEmptyEntries
         // drops. Entries are trimmed. For example, "顧客A\r\n\r\n 案件B " becomes ["顧客A", "案件B"]. The
         // list is rewritten on every keystroke.
-        words.TextChanged += (_, _) => Set(x => x with { SensitiveKeywords = words.Text.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList() });
+        words.TextChanged += (_, _) => Set(x => x with { SensitiveKeywords = words.Text.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries).Select(w => w.Trim()).Where(w => w.Length > 0).ToList() });
         _flow.Controls.Add(words);
 
         Heading("ログ");

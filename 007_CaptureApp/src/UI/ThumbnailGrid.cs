@@ -82,7 +82,7 @@ internal sealed class ThumbnailGrid : Control
     /// <summary>
     /// Layout sizes are given at 96 DPI and scaled. At 144 DPI, TileW is 312.
     /// </summary>
-    private float S => DeviceDpi / 96f;
+    private float S => Dpi.Scale(this);
 
     private int TileW => (int)(208 * S);
     private int TileH => (int)(186 * S);
@@ -302,7 +302,7 @@ internal sealed class ThumbnailGrid : Control
             using var f = Theme.IconFont(16);
             // One glyph is shown when a file path exists and the state is "ok" or "fallback",
             // another otherwise.
-            TextRenderer.DrawText(g, path is { } && row.FileState is "ok" or "fallback" ? "\uE722" : "\uE7BA",
+            TextRenderer.DrawText(g, Theme.Glyph(path is { } && row.FileState is "ok" or "fallback" ? "\uE722" : "\uE7BA"),
                 f, box, t.TextMuted, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
             return;
         }
@@ -332,7 +332,7 @@ internal sealed class ThumbnailGrid : Control
             var star = StarRect(thumb);
             using (var bg = new SolidBrush(Color.FromArgb(200, t.Surface))) g.FillEllipse(bg, star);
             using var f = Theme.IconFont(11);
-            TextRenderer.DrawText(g, row.IsStarred ? "\uE735" : "\uE734", f, star,
+            TextRenderer.DrawText(g, Theme.Glyph(row.IsStarred ? "\uE735" : "\uE734"), f, star,
                 row.IsStarred ? t.Accent : t.TextMuted,
                 TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
         }
@@ -444,7 +444,7 @@ internal sealed class ThumbnailGrid : Control
         {
             // Right-clicking inside an existing selection keeps it, so the menu applies to all
             // selected rows.
-            if (!Selected.Contains(row.Cid)) SelectOnly(i);
+            if (!Selected.Contains(row.Cid)) { SelectOnly(i); SelectionChanged?.Invoke(this, EventArgs.Empty); }
             ContextRequested?.Invoke(e.Location);
             return;
         }

@@ -108,8 +108,9 @@ static void on_key(XEvent *e)
     unsigned state = e->key.state & (1 | 4 | 8 | 64);
     for (int i = 0; i < count; i++) {
         struct hotkey *k = &keys[i];
-        if (k->code != e->key.keycode || k->xmods != state) continue;
-        if (e->type == KEY_RELEASE) { k->down = 0; continue; }
+        if (k->code != e->key.keycode) continue;
+        if (e->type == KEY_RELEASE) { k->down = 0; continue; }   /* whatever modifiers are still held */
+        if (k->xmods != state) continue;
         if (k->down && (k->mods & MOD_NOREPEAT)) continue;
         k->down = 1;
         intptr_t lparam = (intptr_t)((k->mods & 0xF) | k->vk << 16);
