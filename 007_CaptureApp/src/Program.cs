@@ -42,6 +42,7 @@ internal static class Program {
         };
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
+        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
         if (SynchronizationContext.Current is not WindowsFormsSynchronizationContext) {
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         }
@@ -53,6 +54,7 @@ internal static class Program {
         AppServices services;
         try { services = AppServices.Start(); }
         catch (Exception ex) { Report(ex, "Startup", fatal: true); return 1; }
+        Application.SetColorMode(Theme.Resolve(services.Settings.Theme).IsDark ? SystemColorMode.Dark : SystemColorMode.Classic);
 
         var background = args.Contains("--background", StringComparer.OrdinalIgnoreCase);
         _controller = new AppController(services, background);

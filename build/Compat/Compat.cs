@@ -60,6 +60,15 @@ internal static class Compat
         /// <summary>.NET Core 3.0 の UseDescriptionForTitle の代わり。.NET Framework の古い形のダイアログは説明を本文に出すので、何もしない。</summary>
         public bool UseDescriptionForTitle { get => false; set { } }
     }
+
+    extension(Windows.Forms.Application)
+    {
+        /// <summary>.NET Core 3.0 の SetHighDpiMode の代わり。.NET Framework ではアプリのマニフェスト（app.manifest）が DPI の扱いを決める。</summary>
+        public static bool SetHighDpiMode(HighDpiMode mode) => false;
+
+        /// <summary>.NET 9 の SetColorMode の代わり。.NET Framework の標準コントロールに暗い配色はなく、色は Theme が塗る。</summary>
+        public static void SetColorMode(SystemColorMode mode) { }
+    }
 #endif
 
     /// <summary>.NET 8 の new Guid(bytes, bigEndian: true) の代わり。</summary>
@@ -80,3 +89,9 @@ internal static class Compat
 
 /// <summary>GC.GetGCMemoryInfo の結果のうち、使う数字だけ。</summary>
 internal readonly record struct GCMemoryInfo(long TotalCommittedBytes);
+
+#if WINFORMS
+internal enum HighDpiMode { PerMonitorV2 = 3 }
+
+internal enum SystemColorMode { Classic, Dark = 2 }
+#endif

@@ -289,7 +289,7 @@ internal sealed class SettingsForm : Form
 
     private void ChangeRoot()
     {
-        using var dlg = new FolderBrowserDialog { Description = "新しい保存先のフォルダ", ShowNewFolderButton = true };
+        using var dlg = new FolderBrowserDialog { Description = "新しい保存先のフォルダ", UseDescriptionForTitle = true, ShowNewFolderButton = true };
         if (dlg.ShowDialog(this) != DialogResult.OK) return;
         var check = RootSetup.Check(dlg.SelectedPath, isProtected: false, Services.Paths, Services.FileSystem);
         if (!check.Allowed)

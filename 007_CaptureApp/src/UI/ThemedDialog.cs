@@ -27,13 +27,20 @@ internal class ThemedDialog : Form
 
     protected FlowLayoutPanel Body { get; } = new() { FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoSize = true, BackColor = Color.Transparent, Margin = Padding.Empty };
 
-    /// <summary>右から順に足す。result が None でなければ、押すとその結果で閉じる。</summary>
+    /// <summary>右から順に足す。result が None でなければ、押すとその結果で閉じる（モードレスで開いたときも）。</summary>
     protected FlatButton AddButton(string text, DialogResult result, ButtonKind kind)
     {
         var button = new FlatButton { Text = text, Kind = kind, Size = new Size(110, 36), Margin = new Padding(8, 0, 0, 0) };
-        if (result != DialogResult.None) button.Click += (_, _) => DialogResult = result;
+        if (result != DialogResult.None) button.Click += (_, _) => Finish(result);
         _footer.Controls.Add(button);
         return button;
+    }
+
+    // DialogResult を入れて閉じるのはモーダルのときだけなので、Show() で開いたときは自分で閉じる。
+    private void Finish(DialogResult result)
+    {
+        DialogResult = result;
+        if (!Modal) Close();
     }
 
     protected override void OnLoad(EventArgs e)
@@ -45,7 +52,7 @@ internal class ThemedDialog : Form
 
     protected override bool ProcessDialogKey(Keys keyData)
     {
-        if (keyData == Keys.Escape) { DialogResult = DialogResult.Cancel; return true; }
+        if (keyData == Keys.Escape) { Finish(DialogResult.Cancel); return true; }
         return base.ProcessDialogKey(keyData);
     }
 }
