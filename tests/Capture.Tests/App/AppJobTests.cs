@@ -13,10 +13,7 @@ using Xunit;
 
 namespace Capture.Tests.App;
 
-/// <summary>
-/// A1–A4・A7・A8・A10・A27：起動・転送・終了は CaptureApp.exe を一時 HOME で動かし、撮影は AppController を UI スレッドで動かして、
-/// 利用者と同じ入口（引数・トレイの項目・オーバーレイへのマウス）から通す。X の画面（Xvfb）が要る。
-/// </summary>
+/// <summary>A1–A14・A27 を利用者と同じ入口（引数、トレイの項目、オーバーレイへのマウス）から通す。X（Xvfb）が要る。</summary>
 public sealed class AppJobTests : IDisposable
 {
     const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
@@ -36,100 +33,85 @@ public sealed class AppJobTests : IDisposable
             if (sw.Elapsed > Patience) throw new TimeoutException("待ちきれなかった");
     }
 
-    // ---- 起動・転送・終了（CaptureApp.exe そのもの） ----------------------------
-
     string Home => Path.Combine(_dir, "home");
     string AppBase => Path.Combine(Home, ".local", "share", "CaptureApp");
-    string Read(string pattern) => Directory.Exists(Path.Combine(AppBase, "logs"))
-        ? string.Concat(Directory.GetFiles(Path.Combine(AppBase, "logs"), pattern).OrderBy(f => f).Select(File.ReadAllText)) : "";
+    string Tmp => Path.Combine(_dir, "tmp");
+    string Read(string log) => Directory.Exists(Path.Combine(AppBase, "logs"))
+        ? string.Concat(Directory.GetFiles(Path.Combine(AppBase, "logs"), log).OrderBy(f => f).Select(File.ReadAllText)) : "";
     static bool LibraryShown => ScreenCapture.Windows(ScreenCapture.VirtualScreen()).Any(w => w.Title.StartsWith("ライブラリ"));
 
     Process Launch(params string[] args)
     {
-        var tmp = Directory.CreateDirectory(Path.Combine(_dir, "tmp")).FullName;
+        Directory.CreateDirectory(Home);
+        Directory.CreateDirectory(Tmp);
         var psi = new ProcessStartInfo("mono", $"\"{typeof(AppController).Assembly.Location}\" {string.Join(" ", args)}") { UseShellExecute = false };
-        (psi.EnvironmentVariables["HOME"], psi.EnvironmentVariables["USER"], psi.EnvironmentVariables["TMPDIR"]) = (Home, "jobs", tmp);
+        (psi.EnvironmentVariables["HOME"], psi.EnvironmentVariables["USER"], psi.EnvironmentVariables["TMPDIR"]) = (Home, "jobs", Tmp);
         psi.EnvironmentVariables.Remove("XDG_DATA_HOME");
-        var p = Process.Start(psi)!;
-        _started.Add(p);
-        return p;
+        _started.Add(Process.Start(psi)!);
+        return _started[^1];
     }
 
-    /// <summary>動いているコピーの受け口（名前付きパイプ）ができてから 2 つ目を起動して引数を渡す。2 つ目は 0 で終わる。</summary>
+    /// <summary>受け口（名前付きパイプ）ができてから 2 つ目を起動する。2 つ目は 0 で終わる。</summary>
     async Task Forward(params string[] args)
     {
-        await Until(() => Directory.GetFiles(Path.Combine(_dir, "tmp"), "CoreFxPipe_CaptureApp-*").Length > 0);
-        var second = Launch(args);
-        Assert.True(second.WaitForExit((int)Patience.TotalMilliseconds));
-        Assert.Equal(0, second.ExitCode);
+        await Until(() => Directory.GetFiles(Tmp, "CoreFxPipe_CaptureApp-*").Length > 0);
+        Ended(Launch(args));
     }
 
-    async Task Exit(Process first)
-    {
-        await Forward("--exit");
-        Assert.True(first.WaitForExit((int)Patience.TotalMilliseconds));
-        Assert.Equal(0, first.ExitCode);
-    }
+    static void Ended(Process p) => Assert.Equal((true, 0), (p.WaitForExit((int)Patience.TotalMilliseconds), p.ExitCode));
 
-    /// <summary>A1・A4：引数なしの起動でライブラリが開き、ホットキーが登録され、初回の案内が出る。2 つ目の --exit で終わる。</summary>
+    /// <summary>A1・A4：ライブラリ、ホットキー、初回の案内。2 つ目の --exit で終わる。</summary>
     [Fact]
-    public async Task Start_opens_the_library_with_hotkeys_and_exit_from_a_second_copy_ends_it()
+    public async Task Start_shows_the_library_and_exit_from_a_second_copy_ends_it()
     {
-        Directory.CreateDirectory(Home);
         var first = Launch();
-        await Until(() => LibraryShown);
+        await Until(() => LibraryShown && Read("app-*.log").Contains("[notify] Capture を起動しました"));
         Assert.Contains("[hotkey] Capture = ", Read("app-*.log"));
-        Assert.Contains("[notify] Capture を起動しました", Read("app-*.log"));
 
-        await Exit(first);
+        await Forward("--exit");
+        Ended(first);
         await Until(() => !LibraryShown);
-        Assert.Contains("[app] 終了", Read("app-*.log"));
     }
 
-    /// <summary>A2・A3・A7：--background は窓を出さない。2 つ目の「--capture full」を受けて、カーソルの画面を撮って登録する。</summary>
+    /// <summary>A2・A3・A7：--background は窓を出さず、2 つ目の「--capture full」で画面を撮って登録する。</summary>
     [Fact]
-    public async Task A_background_copy_shows_nothing_and_captures_the_screen_a_second_start_asks_for()
+    public async Task A_background_copy_shows_nothing_and_captures_what_a_second_start_asks()
     {
-        Directory.CreateDirectory(Home);
         var first = Launch("--background");
         await Forward("--capture", "full");
-        await Until(() => Read("perf-*.csv").Contains(",capture,"));
+        await Until(() => Read("perf-*.csv").Contains("Full 1280x800"));
+        Assert.Contains("dbok=ok", Read("perf-*.csv"));
         Assert.False(LibraryShown);
-        await Exit(first);
-
-        using var db = LibraryDb.Open(Path.Combine(AppBase, "data", "library.db"), Path.Combine(_dir, "snap"));
-        var row = Assert.Single(db.Query(new LibraryQuery()));
-        Assert.Equal((CaptureKind.Full, 1280, 800), (row.Kind, row.Width, row.Height));
-        Assert.StartsWith(Path.Combine(Home, "capture", row.CreatedAt.ToString("yyyy"), row.CreatedAt.ToString("MM"), "_未分類_00000"), row.ImagePath);
-        Assert.True(File.Exists(row.ImagePath));
+        await Forward("--exit");
+        Ended(first);
+        Assert.Single(Directory.GetFiles(Path.Combine(Home, "capture"), "*.png", SearchOption.AllDirectories));
     }
 
-    /// <summary>A8・A27：保存先が使えないと「すべての画面」は退避先に保存され、次の起動で保存先と書きかけ（.partial）を知らせる。</summary>
+    /// <summary>A8・A27：保存先が使えなければ「すべての画面」は退避先へ。次の起動で保存先と書きかけ（.partial）を知らせる。</summary>
     [Fact]
-    public async Task An_unusable_root_keeps_the_shot_in_the_fallback_folder_and_the_next_start_reports_leftovers()
+    public async Task An_unusable_root_falls_back_and_the_next_start_reports_leftovers()
     {
         Directory.CreateDirectory(AppBase);
         File.WriteAllText(Path.Combine(Home, "blocker"), "");
-        SettingsStore.Update(AppBase, new AppSettings(), s => s with { NormalRootPath = Path.Combine(Home, "blocker", "capture"), FirstRunCompleted = true }, false);
-
+        SettingsStore.Update(AppBase, new AppSettings(), s => s with { NormalRootPath = Path.Combine(Home, "blocker", "root"), FirstRunCompleted = true }, false);
         var first = Launch("--background");
         await Forward("--capture", "all");
-        await Until(() => Read("perf-*.csv").Contains(",capture,"));
-        await Exit(first);
-        using (var png = Image.FromFile(Assert.Single(Directory.GetFiles(Path.Combine(AppBase, "fallback"), "*.png", SearchOption.AllDirectories))))
-            Assert.Equal(new Size(1280, 800), png.Size);
+        await Until(() => Read("perf-*.csv").Contains("Full 1280x800"));
+        Assert.Contains("fallback=True", Read("perf-*.csv"));
+        await Forward("--exit");
+        Ended(first);
+        Assert.Single(Directory.GetFiles(Path.Combine(AppBase, "fallback"), "*.png", SearchOption.AllDirectories));
 
         File.WriteAllText(Path.Combine(AppBase, "staging", "interrupted.partial"), "");
         var again = Launch("--background");
         await Until(() => Read("app-*.log").Contains("退避中の画像 1 件"));
-        await Exit(again);
+        await Forward("--exit");
+        Ended(again);
         var secondStart = Read("app-*.log").Split(["[app] 終了"], StringSplitOptions.None)[1];
         Assert.Equal(2, secondStart.Split('\n').Count(l => l.TrimEnd().EndsWith("[notify] Capture")));   // 保存先・書きかけ
     }
 
-    // ---- 撮影（AppController を一時フォルダのサービスで） ------------------------
-
-    /// <summary>Program.Main と同じく UI スレッドで AppController を動かし、その上で job を流して終了する。</summary>
+    /// <summary>Program.Main と同じく UI スレッドで AppController を動かし、job を流して終了する。</summary>
     void Run(Func<AppController, Task> job, AppSettings? settings = null)
     {
         Exception? error = null;
@@ -138,7 +120,7 @@ public sealed class AppJobTests : IDisposable
             try
             {
                 SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-                // Mono の WindowsFormsSynchronizationContext は最初のスレッドの Control に送るので、このスレッドのものに付け替える。
+                // Mono はこれを最初の UI スレッドの Control に送る。このスレッドのものに付け替える。
                 using var invoke = new Control();
                 invoke.CreateControl();
                 typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", Any | BindingFlags.Static)?.SetValue(null, invoke);
@@ -148,19 +130,24 @@ public sealed class AppJobTests : IDisposable
                 {
                     try { await job(app); }
                     catch (Exception e) { error = e; }
-                    finally { foreach (var f in Application.OpenForms.Cast<Form>().ToList()) f.Close(); app.ExitThread(); }
+                    foreach (var f in Application.OpenForms.Cast<Form>().ToList()) f.Close();
+                    // Mono は WM_QUIT を MainForm か最初の UI スレッドの窓へ送る。
+                    app.MainForm = new Form();
+                    _ = app.MainForm.Handle;
+                    app.ExitThread();
                 }, null);
                 Application.Run(app);
+                using (app.MainForm) app.MainForm = null;
             }
             catch (Exception e) { error ??= e; }
         }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
-        Assert.True(thread.Join(TimeSpan.FromMinutes(3)), "3 分で終わらなかった");
+        Assert.True(thread.Join(TimeSpan.FromMinutes(3)), "3 分で終わらなかった " + error);
         if (error is not null) ExceptionDispatchInfo.Capture(error).Throw();
     }
 
-    /// <summary>起動時（AppServices.Initialize）と同じ部品を、一時フォルダの保存先 2 つで組む。</summary>
+    /// <summary>AppServices.Initialize と同じ部品を一時フォルダで組む。</summary>
     AppServices Services(AppSettings settings)
     {
         var paths = new AppPaths(Path.Combine(_dir, "app"));
@@ -168,29 +155,20 @@ public sealed class AppJobTests : IDisposable
         var s = (AppServices)Activator.CreateInstance(typeof(AppServices), Any, null, [paths, settings, fs], null)!;
         void Set(string name, object value) => typeof(AppServices).GetProperty(name)!.SetValue(s, value);
         var db = LibraryDb.Open(paths.LibraryDb, s.SnapshotsDirectory);
-        Set(nameof(AppServices.Device), DeviceIdentity.Resolve(paths, fs, null, out _, out _));
+        Set("Device", DeviceIdentity.Resolve(paths, fs, null, out _, out _));
         db.EnsureSelfDevice(s.Device.DeviceId, s.Device.DeviceCode, "pc");
-        Set(nameof(AppServices.UnclassifiedProjectId), db.EnsureUnclassifiedProject(DateTimeOffset.Now));
+        Set("UnclassifiedProjectId", db.EnsureUnclassifiedProject(DateTimeOffset.Now));
         RootInfo Root(string name, bool isProtected) => (RootInfo)typeof(AppServices).GetMethod("SetupRoot", Any)!
             .Invoke(s, [Path.Combine(_dir, name), isProtected, db, DateTimeOffset.Now, (Action<Exception>)(e => throw e)])!;
-        Set(nameof(AppServices.NormalRoot), Root("capture", false));
-        Set(nameof(AppServices.ProtectedRoot), Root("capture-private", true));
-        Set(nameof(AppServices.Saver), new CaptureSaver(new SaveContext(new(s.NormalRoot.Path, s.NormalRoot.LibraryId),
-            new(s.ProtectedRoot.Path, s.ProtectedRoot.LibraryId), s.Device.DeviceCode, paths, fs)));
-        Set(nameof(AppServices.Library), new LibraryService(db, null));
-        Set(nameof(AppServices.Thumbnails), new ThumbnailCache(s.ThumbsDirectory));
+        Set("NormalRoot", Root("capture", false));
+        Set("ProtectedRoot", Root("capture-private", true));
+        RootBinding Bind(RootInfo r) => new(r.Path, r.LibraryId);
+        Set("Saver", new CaptureSaver(new SaveContext(Bind(s.NormalRoot), Bind(s.ProtectedRoot), s.Device.DeviceCode, paths, fs)));
+        Set("Library", new LibraryService(db, null));
         return s;
     }
 
-    static IReadOnlyList<CaptureRow> Rows(AppController app) => app.Services.Library.Read(db => db.Query(new LibraryQuery()), []);
-
-    /// <summary>撮影を次のメッセージで始める（オーバーレイはモーダルなので、その間もこちらの待ちが回る）。</summary>
-    static Task Begin(AppController app, CaptureMode mode)
-    {
-        var started = new TaskCompletionSource<Task>();
-        SynchronizationContext.Current!.Post(_ => started.SetResult(app.CaptureAsync(mode)), null);
-        return started.Task.Unwrap();
-    }
+    static IReadOnlyList<CaptureRow> Rows(AppController app) => app.Services.Library.Read(db => db.Query(new()), []);
 
     static async Task<T> Opened<T>() where T : Form
     {
@@ -198,25 +176,87 @@ public sealed class AppJobTests : IDisposable
         return Application.OpenForms.OfType<T>().First();
     }
 
-    /// <summary>オーバーレイが受けるマウス（押す・動かす・離す。Xvfb の仮想画面は 0,0 から）。</summary>
-    static void Mouse(Form f, MouseButtons button, Point from, Point to)
+    /// <summary>次のメッセージで撮影を始め、オーバーレイにマウスを送り（押す・動かす・離す）、撮影の終わりを待つ。</summary>
+    static async Task Pick(AppController app, CaptureMode mode, Point from, Point to, MouseButtons button = MouseButtons.Left)
     {
-        void Send(string name, MouseButtons b, Point p) => typeof(Control).GetMethod(name, Any)!.Invoke(f, [new MouseEventArgs(b, 1, p.X, p.Y, 0)]);
-        Send("OnMouseDown", button, from);
-        Send("OnMouseMove", MouseButtons.None, to);
-        Send("OnMouseUp", button, to);
+        var capture = new TaskCompletionSource<Task>();
+        SynchronizationContext.Current!.Post(_ => capture.SetResult(app.CaptureAsync(mode)), null);
+        var overlay = await Opened<OverlayForm>();
+        foreach (var (name, b, p) in new[] { ("OnMouseDown", button, from), ("OnMouseMove", MouseButtons.None, to), ("OnMouseUp", button, to) })
+            typeof(Control).GetMethod(name, Any)!.Invoke(overlay, [new MouseEventArgs(b, 1, p.X, p.Y, 0)]);
+        await await capture.Task;
     }
 
-    /// <summary>A10：遅延撮影は秒読みが終わってからオーバーレイを開く。右クリックでやめると何も残らない。</summary>
+    /// <summary>A5・A9：ドラッグした範囲は保存・コピー・一覧・ポップアップへ。「前回と同じ範囲」は聞かずに撮る。</summary>
+    [Fact]
+    public void A_dragged_region_is_saved_copied_listed_and_repeated() => Run(async app =>
+    {
+        await Pick(app, CaptureMode.Region, new(100, 80), new(340, 260));
+        var row = Assert.Single(Rows(app));
+        Assert.Equal((CaptureKind.Region, 241, 181, true), (row.Kind, row.Width, row.Height, File.Exists(row.ImagePath)));
+        Assert.StartsWith(Path.Combine(_dir, "capture", row.CreatedAt.ToString("yyyy"), row.CreatedAt.ToString("MM"), "_未分類_00000"), row.ImagePath);
+        Assert.True(Clipboard.ContainsImage());
+        Assert.Contains(Application.OpenForms.Cast<Form>(), f => f.GetType().Name == "ToastForm");
+
+        await app.CaptureAsync(CaptureMode.LastRegion);
+        Assert.Equal(2, Rows(app).Count);
+        Assert.All(Rows(app), r => Assert.Contains("\"rect\":[100,80,241,181]", r.CaptureMetaJson));
+    });
+
+    /// <summary>A6・A11：クリックした窓は種類 Window・撮影元の題で登録。文字の読み取りは文字をクリップボードへ入れ、画像は残さない。</summary>
+    [Fact]
+    public void A_clicked_window_is_saved_and_read_text_goes_to_the_clipboard() => Run(async app =>
+    {
+        var form = new Form { Text = "見本", FormBorderStyle = FormBorderStyle.None, StartPosition = FormStartPosition.Manual, Bounds = new(200, 150, 400, 120), BackColor = Color.White };
+        form.Controls.Add(new Label { Text = "03-1234-5678", Font = new Font("IPAPGothic", 40, GraphicsUnit.Pixel), Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter });
+        form.Show();
+        await Until(() => ScreenCapture.Grab(new(205, 155, 1, 1), false).Pixels[0] == 255);   // 画面に写るまで
+
+        await Pick(app, CaptureMode.Window, new(400, 210), new(400, 210));
+        var row = Assert.Single(Rows(app));
+        Assert.Equal((CaptureKind.Window, 400, 120, "見本"), (row.Kind, row.Width, row.Height, row.SourceTitle));
+
+        await Pick(app, CaptureMode.TextOnly, new(210, 160), new(590, 260));
+        Assert.Contains("1234-5678", Clipboard.GetText());
+        Assert.Single(Rows(app));
+    });
+
+    /// <summary>A10：秒読みの後でオーバーレイ。右クリックでやめると何も残らない。</summary>
     [Fact]
     public void A_delayed_capture_counts_down_before_the_overlay() => Run(async app =>
     {
-        var capture = Begin(app, CaptureMode.Delayed);
+        var pick = Pick(app, CaptureMode.Delayed, new(10, 10), new(10, 10), MouseButtons.Right);
         await Opened<CountdownForm>();
-        var overlay = await Opened<OverlayForm>();
-        Assert.Empty(Application.OpenForms.OfType<CountdownForm>());
-        Mouse(overlay, MouseButtons.Right, new(10, 10), new(10, 10));
-        await capture;
+        await pick;
         Assert.Empty(Rows(app));
     }, new() { Hotkeys = [], FirstRunCompleted = true, DelaySeconds = 2 });
+
+    /// <summary>A12：種類 Scroll で保存する（動かない画面は 1 枚で終わる）。</summary>
+    [Fact]
+    public void A_scroll_capture_is_saved_as_scroll() => Run(async app =>
+    {
+        await Pick(app, CaptureMode.Scroll, new(50, 50), new(250, 350));
+        var row = Assert.Single(Rows(app));
+        Assert.Equal((CaptureKind.Scroll, 201, 301), (row.Kind, row.Width, row.Height));
+        Assert.Contains("\"frames\":1", row.CaptureMetaJson);
+    });
+
+    /// <summary>A13・A14：定型範囲は聞かずに撮る。「機密として」の後の 1 枚だけが機密の保存先へ。</summary>
+    [Fact]
+    public void Tray_preset_captures_at_once_and_the_confidential_mark_covers_one_shot() => Run(async app =>
+    {
+        void Click(string text) => ((NotifyIcon)typeof(AppController).GetField("_tray", Any)!.GetValue(app)!)
+            .ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text.StartsWith(text)).PerformClick();
+        Click("次の1枚を機密として");
+        Click("定型範囲：見積書");
+        await Until(() => Rows(app).Count == 1);
+        Click("定型範囲：見積書");
+        await Until(() => Rows(app).Count == 2);
+
+        var secret = Rows(app).Single(r => r.Classification == Classification.Confidential);
+        var normal = Rows(app).Single(r => r.Classification == Classification.Normal);
+        Assert.Equal((300, 200, 300, 200), (secret.Width, secret.Height, normal.Width, normal.Height));
+        Assert.StartsWith(_dir + "/capture-private/", secret.ImagePath);
+        Assert.StartsWith(_dir + "/capture/", normal.ImagePath);
+    }, new() { Hotkeys = [], FirstRunCompleted = true, RegionPresets = [new RegionPreset("見積書", new RegionRect(10, 20, 300, 200))] });
 }
