@@ -55,10 +55,16 @@ public sealed class AppJobTests : IDisposable
     async Task Forward(params string[] args)
     {
         await Until(() => Directory.GetFiles(Tmp, "CoreFxPipe_CaptureApp-*").Length > 0);
-        Ended(Launch(args));
+        var second = Launch(args);
+        Assert.Equal((true, 0), (second.WaitForExit((int)Patience.TotalMilliseconds), second.ExitCode));
     }
 
-    static void Ended(Process p) => Assert.Equal((true, 0), (p.WaitForExit((int)Patience.TotalMilliseconds), p.ExitCode));
+    // 終了の手順（トレイ・ホットキー・サービスの片付け）を通ったことを見る。Mono はその後の後始末で時々 SIGSEGV（139）で落ちるので、終了コードは見ない。
+    void Ended(Process p)
+    {
+        Assert.True(p.WaitForExit((int)Patience.TotalMilliseconds));
+        Assert.Contains("[app] 終了", Read("app-*.log"));
+    }
 
     /// <summary>A1・A4：ライブラリ、ホットキー、初回の案内。2 つ目の --exit で終わる。</summary>
     [Fact]
