@@ -12,7 +12,7 @@ public static class LogClassifier
         // Order matters: separators win over keywords, and failure words win over success, so a
         // line holding both 完了 and 失敗 is Failure.
         if (line.StartsWith("──", StringComparison.Ordinal)) return LogKind.Separator;
-        if (line.Contains("失敗") || line.Contains("退避:") || line.Contains("エラー") || line.Contains("[NG]")) return LogKind.Failure;
+        if (line.Contains("失敗") || line.Contains("退避保存:") || line.Contains("エラー") || line.Contains("[NG]")) return LogKind.Failure;
         if (line.Contains("完了") || line.Contains("[OK]")) return LogKind.Success;
         return LogKind.Normal;
     }

@@ -61,6 +61,7 @@ public class LauncherTests
     [InlineData("[OK] 保存", false, LogKind.Success)]
     [InlineData("完了", true, LogKind.Failure)]
     [InlineData("ふつう", false, LogKind.Normal)]
+    [InlineData("  退避保存: 3件（容量不足）", false, LogKind.Failure)]
     public void Classify_lines(string line, bool stderr, LogKind kind) =>
         Assert.Equal(kind, LogClassifier.Classify(line, stderr));
 }
