@@ -295,13 +295,11 @@ internal sealed class LibraryForm : Form
             _preview.Source = null;
             _detailTitle.Text = sel.Count == 0 ? "選んだキャプチャの詳細がここに出ます" : $"{sel.Count} 件を選んでいます";
             _detailInfo.Text = "";
-            _preview.Invalidate();
             return;
         }
         var row = sel[0];
         var path = row.ImagePath ?? EditorForm.FallbackPath(row);
         _preview.Source = () => Services.Thumbnails.Get(row, path);
-        _preview.Invalidate();
         _detailTitle.Text = (row.IsStarred ? "★ " : "") + CaptureTitles.Display(row.Title, row.SourceTitle, row.Kind);
         _detailInfo.Text = string.Join("\n", new[]
         {
