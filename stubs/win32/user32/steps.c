@@ -12,6 +12,7 @@
 #include <poll.h>
 #include <pthread.h>
 #include <stdint.h>
+#include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
 #include <sys/syscall.h>
@@ -39,11 +40,14 @@ typedef void (*XRecordInterceptProc)(char *closure, XRecordInterceptData *data);
 #define BUTTON_RELEASE 5
 
 int PostThreadMessageW(uint32_t thread, uint32_t message, uintptr_t wParam, intptr_t lParam);
+uint32_t x_client_pid(void *display, unsigned long window);
 
 static struct {
     void *(*OpenDisplay)(const char *);
     int (*CloseDisplay)(void *);
     XID (*DefaultRootWindow)(void *);
+    int (*DefaultScreen)(void *);
+    XID (*GetSelectionOwner)(void *, XID);
     int (*ConnectionNumber)(void *);
     int (*Sync)(void *, int);
     int (*Flush)(void *);
@@ -71,7 +75,7 @@ static int load(void)
     if (loaded < 0) return 0;
 #define S(f) *(void **)&x.f = dlsym(l, "X" #f)
 #define R(f) *(void **)&x.f = dlsym(t, "X" #f)
-    S(OpenDisplay); S(CloseDisplay); S(DefaultRootWindow); S(ConnectionNumber); S(Sync); S(Flush); S(Free);
+    S(OpenDisplay); S(CloseDisplay); S(DefaultRootWindow); S(DefaultScreen); S(GetSelectionOwner); S(ConnectionNumber); S(Sync); S(Flush); S(Free);
     S(QueryTree); S(TranslateCoordinates); S(InternAtom); S(GetWindowProperty); S(SetErrorHandler);
     R(RecordAllocRange); R(RecordCreateContext); R(RecordEnableContextAsync); R(RecordProcessReplies);
     R(RecordDisableContext); R(RecordFreeContext); R(RecordFreeData);
@@ -244,7 +248,8 @@ intptr_t GetAncestor(intptr_t hwnd, uint32_t flags)
     return flags == 1 ? (intptr_t)(parent == root ? 0 : parent) : (intptr_t)(w == root ? 0 : w);
 }
 
-/* The class part of WM_CLASS ("" when the window has none). */
+/* The class part of WM_CLASS ("" when the window has none); "Shell_TrayWnd", the notification area's class, for
+   the system-tray manager's windows: the owner of _NET_SYSTEM_TRAY_S<screen> and the windows of its process. */
 int GetClassNameW(intptr_t hwnd, uint16_t *name, int max)
 {
     if (max <= 0 || !enter()) return 0;
@@ -254,9 +259,14 @@ int GetClassNameW(intptr_t hwnd, uint16_t *name, int max)
     unsigned char *s = NULL;
     x.GetWindowProperty(dpy, (XID)hwnd, x.InternAtom(dpy, "WM_CLASS", 0), 0, 256, 0, 31 /* XA_STRING */,
         &type, &format, &n, &after, &s);
+    char tray[32];
+    snprintf(tray, sizeof tray, "_NET_SYSTEM_TRAY_S%d", x.DefaultScreen(dpy));
+    XID owner = x.GetSelectionOwner(dpy, x.InternAtom(dpy, tray, 0));
+    uint32_t pid = owner ? x_client_pid(dpy, owner) : 0;
+    int is_tray = owner && ((XID)hwnd == owner || (pid && x_client_pid(dpy, (XID)hwnd) == pid));
     uint16_t wide[512];
     size_t first = s ? strnlen((char *)s, n) + 1 : 0;
-    if (s && first < n && to_utf16((char *)s + first, wide, 512))
+    if ((is_tray || (s && first < n)) && to_utf16(is_tray ? "Shell_TrayWnd" : (char *)s + first, wide, 512))
         for (; wide[len] && len < max - 1; len++) name[len] = wide[len];
     name[len] = 0;
     if (s) x.Free(s);
