@@ -1,22 +1,19 @@
 using System.Diagnostics;
 using System.Drawing;
-using System.Reflection;
-using System.Runtime.ExceptionServices;
 using System.Windows.Forms;
 using Capture.App.Core;
 using Capture.App.UI;
 using Capture.Data;
 using Capture.Domain;
-using Capture.Storage;
 using Capture.Workflow;
 using Xunit;
+using static Capture.Tests.App.AppHarness;
 
 namespace Capture.Tests.App;
 
 /// <summary>A1–A14・A27 を利用者と同じ入口（引数、トレイの項目、オーバーレイへのマウス）から通す。X（Xvfb）が要る。</summary>
 public sealed class AppJobTests : IDisposable
 {
-    const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
     static readonly TimeSpan Patience = TimeSpan.FromSeconds(90);
     readonly string _dir = Path.Combine(Path.GetTempPath(), "capture-jobs-" + Guid.NewGuid().ToString("N"));
     readonly List<Process> _started = [];
@@ -25,12 +22,6 @@ public sealed class AppJobTests : IDisposable
     {
         foreach (var p in _started) { if (!p.HasExited) p.Kill(); p.Dispose(); }
         if (Directory.Exists(_dir)) Directory.Delete(_dir, recursive: true);
-    }
-
-    static async Task Until(Func<bool> done)
-    {
-        for (var sw = Stopwatch.StartNew(); !done(); await Task.Delay(100))
-            if (sw.Elapsed > Patience) throw new TimeoutException("待ちきれなかった");
     }
 
     string Home => Path.Combine(_dir, "home");
@@ -117,62 +108,7 @@ public sealed class AppJobTests : IDisposable
         Assert.Equal(2, secondStart.Split('\n').Count(l => l.TrimEnd().EndsWith("[notify] Capture")));   // 保存先・書きかけ
     }
 
-    /// <summary>Program.Main と同じく UI スレッドで AppController を動かし、job を流して終了する。</summary>
-    void Run(Func<AppController, Task> job, AppSettings? settings = null)
-    {
-        Exception? error = null;
-        var thread = new Thread(() =>
-        {
-            try
-            {
-                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-                // Mono はこれを最初の UI スレッドの Control に送る。このスレッドのものに付け替える。
-                using var invoke = new Control();
-                invoke.CreateControl();
-                typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", Any | BindingFlags.Static)?.SetValue(null, invoke);
-                AppLog.Initialize(Path.Combine(_dir, "logs"));
-                var app = new AppController(Services(settings ?? new() { Hotkeys = [], FirstRunCompleted = true }), background: true);
-                SynchronizationContext.Current!.Post(async _ =>
-                {
-                    try { await job(app); }
-                    catch (Exception e) { error = e; }
-                    foreach (var f in Application.OpenForms.Cast<Form>().ToList()) f.Close();
-                    // Mono は WM_QUIT を MainForm か最初の UI スレッドの窓へ送る。
-                    app.MainForm = new Form();
-                    _ = app.MainForm.Handle;
-                    app.ExitThread();
-                }, null);
-                Application.Run(app);
-                using (app.MainForm) app.MainForm = null;
-            }
-            catch (Exception e) { error ??= e; }
-        }) { IsBackground = true };
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        Assert.True(thread.Join(TimeSpan.FromMinutes(3)), "3 分で終わらなかった " + error);
-        if (error is not null) ExceptionDispatchInfo.Capture(error).Throw();
-    }
-
-    /// <summary>AppServices.Initialize と同じ部品を一時フォルダで組む。</summary>
-    AppServices Services(AppSettings settings)
-    {
-        var paths = new AppPaths(Path.Combine(_dir, "app"));
-        var fs = new WindowsFileSystem();
-        var s = (AppServices)Activator.CreateInstance(typeof(AppServices), Any, null, [paths, settings, fs], null)!;
-        void Set(string name, object value) => typeof(AppServices).GetProperty(name)!.SetValue(s, value);
-        var db = LibraryDb.Open(paths.LibraryDb, s.SnapshotsDirectory);
-        Set("Device", DeviceIdentity.Resolve(paths, fs, null, out _, out _));
-        db.EnsureSelfDevice(s.Device.DeviceId, s.Device.DeviceCode, "pc");
-        Set("UnclassifiedProjectId", db.EnsureUnclassifiedProject(DateTimeOffset.Now));
-        RootInfo Root(string name, bool isProtected) => (RootInfo)typeof(AppServices).GetMethod("SetupRoot", Any)!
-            .Invoke(s, [Path.Combine(_dir, name), isProtected, db, DateTimeOffset.Now, (Action<Exception>)(e => throw e)])!;
-        Set("NormalRoot", Root("capture", false));
-        Set("ProtectedRoot", Root("capture-private", true));
-        RootBinding Bind(RootInfo r) => new(r.Path, r.LibraryId);
-        Set("Saver", new CaptureSaver(new SaveContext(Bind(s.NormalRoot), Bind(s.ProtectedRoot), s.Device.DeviceCode, paths, fs)));
-        Set("Library", new LibraryService(db, null));
-        return s;
-    }
+    void Run(Func<AppController, Task> job, AppSettings? settings = null) => AppHarness.Run(_dir, job, settings ?? new() { Hotkeys = [], FirstRunCompleted = true });
 
     static IReadOnlyList<CaptureRow> Rows(AppController app) => app.Services.Library.Read(db => db.Query(new()), []);
 

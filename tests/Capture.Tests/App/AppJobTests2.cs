@@ -1,8 +1,6 @@
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Text;
-using System.Reflection;
-using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Capture.App.Core;
@@ -12,16 +10,15 @@ using Capture.Data;
 using Capture.Domain;
 using Capture.Editing;
 using Capture.Imaging;
-using Capture.Storage;
 using Capture.Workflow;
 using Xunit;
+using static Capture.Tests.App.AppHarness;
 
 namespace Capture.Tests.App;
 
 /// <summary>A15–A25：動いているアプリ（AppController とその画面）を、利用者が始めるとおりに通す。</summary>
 public sealed class AppJobTests2 : IDisposable
 {
-    const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
     static readonly AppSettings Quiet = new() { Hotkeys = [], FirstRunCompleted = true, PreviewSeconds = 30 };
     readonly string _dir = Path.Combine(Path.GetTempPath(), "capture-jobs2-" + Guid.NewGuid().ToString("N"));
     readonly List<string> _modals = [];   // 開いたモーダルの画面の型名
@@ -141,78 +138,7 @@ public sealed class AppJobTests2 : IDisposable
         Assert.Contains(nameof(GuideDialog), _modals);
     });
 
-    /// <summary>一時フォルダで組んだアプリを UI スレッドで動かして job を流し、終了する。モーダルの画面は
-    /// 型名を残して閉じる（個人情報の確認は［塗りつぶす］、ほかは［いいえ］）。</summary>
-    void Run(Func<AppController, Task> job, AppSettings? settings = null)
-    {
-        Exception? error = null;
-        var thread = new Thread(() =>
-        {
-            try
-            {
-                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-                // Mono の WindowsFormsSynchronizationContext は最初の UI スレッドの Control に送るので、ここへ付け替える（後で戻す）。
-                var field = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", Any);
-                var previous = field?.GetValue(null);
-                using var invoke = new Control();
-                invoke.CreateControl();
-                field?.SetValue(null, invoke);
-                AppLog.Initialize(Path.Combine(_dir, "logs"));
-                var app = new AppController(Services(settings ?? Quiet), background: true);
-                var done = false;
-                app.ThreadExit += (_, _) => done = true;
-                using var closer = new System.Windows.Forms.Timer { Interval = 100, Enabled = true };
-                closer.Tick += (_, _) =>
-                {
-                    foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
-                    {
-                        _modals.Add(f.GetType().Name);
-                        f.DialogResult = f is SensitiveReviewDialog ? DialogResult.OK : DialogResult.No;
-                    }
-                };
-                invoke.BeginInvoke(new Action(async () =>
-                {
-                    try { await job(app); }
-                    catch (Exception e) { error = e; }
-                    var making = (HashSet<string>)typeof(ThumbnailCache).GetField("_pending", Any)!.GetValue(app.Services.Thumbnails)!;
-                    await Until(() => making.Count == 0);   // 作りかけのサムネイル（一時フォルダを消す前に）
-                    PreviewToast.CloseCurrent();
-                    Application.OpenForms.OfType<SettingsForm>().ToList().ForEach(f => f.Close());
-                    app.ExitThread();
-                }));
-                // Application.Run(app) は終わりの WM_QUIT を最初の UI スレッドへ送る（Mono）ので、ここで回す。
-                for (; !done; Thread.Sleep(10)) Application.DoEvents();
-                field?.SetValue(null, previous);
-            }
-            catch (Exception e) { error ??= e; }
-        }) { IsBackground = true };
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        Assert.True(thread.Join(TimeSpan.FromMinutes(3)), "3 分で終わらなかった");
-        if (error is not null) ExceptionDispatchInfo.Capture(error).Throw();
-    }
-
-    AppServices Services(AppSettings settings)
-    {
-        var paths = new AppPaths(Path.Combine(_dir, "app"));
-        var fs = new WindowsFileSystem();
-        var s = (AppServices)Activator.CreateInstance(typeof(AppServices), Any, null, [paths, settings, fs], null)!;
-        void Set(string name, object value) => typeof(AppServices).GetProperty(name)!.SetValue(s, value);
-        var db = LibraryDb.Open(paths.LibraryDb, s.SnapshotsDirectory);
-        Set("Device", DeviceIdentity.Resolve(paths, fs, null, out _, out _));
-        db.EnsureSelfDevice(s.Device.DeviceId, s.Device.DeviceCode, "pc");
-        Set("UnclassifiedProjectId", db.EnsureUnclassifiedProject(DateTimeOffset.Now));
-        RootInfo Root(string name, bool isProtected) => (RootInfo)typeof(AppServices).GetMethod("SetupRoot", Any)!
-            .Invoke(s, [Path.Combine(_dir, name), isProtected, db, DateTimeOffset.Now, (Action<Exception>)(e => throw e)])!;
-        Set("NormalRoot", Root("capture", false));
-        Set("ProtectedRoot", Root("capture-private", true));
-        Set("Saver", new CaptureSaver(new SaveContext(new(s.NormalRoot.Path, s.NormalRoot.LibraryId),
-            new(s.ProtectedRoot.Path, s.ProtectedRoot.LibraryId), s.Device.DeviceCode, paths, fs)));
-        Set("Versions", new VersionWriter(paths, fs));
-        Set("Library", new LibraryService(db, null));
-        Set("Thumbnails", new ThumbnailCache(s.ThumbsDirectory));
-        return s;
-    }
+    void Run(Func<AppController, Task> job, AppSettings? settings = null) => AppHarness.Run(_dir, job, settings ?? Quiet, _modals);
 
     /// <summary>撮影の後半（保存・ライブラリ・自動 OCR・ポップアップ）。</summary>
     static async Task<CaptureRow> Store(AppController app, PixelBuffer px, string? title, bool showAfter = false)
@@ -237,10 +163,4 @@ public sealed class AppJobTests2 : IDisposable
     /// <summary>その文字のボタンを押す（押されたときと同じ OnClick）。</summary>
     static void Click(Control root, string text) => typeof(Control).GetMethod("OnClick", Any)!
         .Invoke(All(root).OfType<FlatButton>().Single(b => b.Text == text), [EventArgs.Empty]);
-
-    static async Task Until(Func<bool> done)
-    {
-        for (var sw = Stopwatch.StartNew(); !done(); await Task.Delay(100))
-            if (sw.Elapsed > TimeSpan.FromSeconds(90)) throw new TimeoutException("待ちきれなかった");
-    }
 }

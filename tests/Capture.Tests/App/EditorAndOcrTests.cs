@@ -1,6 +1,5 @@
 using System.Drawing;
 using System.Drawing.Text;
-using System.Reflection;
 using Capture.App.Core;
 using Capture.Data;
 using Capture.Domain;
@@ -21,26 +20,10 @@ public sealed class EditorAndOcrTests : IDisposable
         if (Directory.Exists(_dir)) Directory.Delete(_dir, recursive: true);
     }
 
-    /// <summary>起動時と同じ部品を一時フォルダで組む（AppServices.Start は利用者のフォルダを使う）。</summary>
-    private AppServices Services()
-    {
-        var paths = new AppPaths(Path.Combine(_dir, "app"));
-        var fs = new WindowsFileSystem();
-        var s = (AppServices)Activator.CreateInstance(typeof(AppServices), BindingFlags.NonPublic | BindingFlags.Instance, null,
-            [paths, new AppSettings(), fs], null)!;
-        void Set(string name, object value) => typeof(AppServices).GetProperty(name)!.SetValue(s, value);
-        Directory.CreateDirectory(Path.Combine(_dir, "thumbs"));
-        Set(nameof(AppServices.Device), DeviceIdentity.Resolve(paths, fs, null, out _, out _));
-        Set(nameof(AppServices.Library), new LibraryService(LibraryDb.Open(paths.LibraryDb, Path.Combine(_dir, "snap")), null));
-        Set(nameof(AppServices.Versions), new VersionWriter(paths, fs));
-        Set(nameof(AppServices.Thumbnails), new ThumbnailCache(Path.Combine(_dir, "thumbs")));
-        return s;
-    }
-
     [Fact]
     public async Task Edit_is_saved_as_the_next_version_and_reopens_with_its_items()
     {
-        using var s = Services();
+        using var s = AppHarness.Services(_dir, new());
         var root = Path.Combine(_dir, "root");
         var marker = RootSetup.Initialize(root, s.Device.DeviceCode, false, s.Paths, s.FileSystem);
         var px = PixelBuffer.Create(40, 30);
