@@ -104,9 +104,10 @@ public sealed class PortableFileSystem : IPlatformFileSystem
     private static string Normalize(string path) => Path.TrimEndingDirectorySeparator(Path.GetFullPath(path));
 
     /// <summary>
-    /// The separator is appended so "/data2" does not count as under "/data".
+    /// The separator is appended so "/data2" does not count as under "/data". A root that keeps
+    /// its separator after Normalize (a drive root such as "C:\") already ends in one.
     /// </summary>
     private static bool IsUnder(string path, string root) =>
-        path == root || path.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.Ordinal)
+        path == root || path.StartsWith(Path.EndsInDirectorySeparator(root) ? root : root + Path.DirectorySeparatorChar, StringComparison.Ordinal)
         || root == "/"; // ルート "/" はどこでも一致
 }
