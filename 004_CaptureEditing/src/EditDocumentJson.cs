@@ -80,6 +80,12 @@ public static class EditDocumentJson
         {
             throw new InvalidDataException($"注釈ファイルの版（{doc.FormatVersion}）がアプリより新しいため開けません。");
         }
+        // A JSON null in base, finish or items (or in the items list) is read as null despite the
+        // declared types, so it is refused here before any of them is used.
+        if (doc.Base is null || doc.Finish is null || doc.Items is null || doc.Items.Contains(null!))
+        {
+            throw new InvalidDataException("注釈ファイルに必要な値がありません。");
+        }
         if (doc.Base.Width <= 0 || doc.Base.Height <= 0)
         {
             throw new InvalidDataException("原本の大きさが不正です。");
