@@ -57,6 +57,8 @@ internal sealed class GdiCapturer : ICapturer
             sw.Restart();
             if (!Native.BitBlt(memDc, 0, 0, w, h, screenDc, m.Bounds.Left, m.Bounds.Top, 0x40CC0020u))  // SRCCOPY | CAPTUREBLT
             {
+                // The DIB is deselected here too, or DeleteObject below fails and the bitmap leaks.
+                Native.SelectObject(memDc, prev);
                 throw new InvalidOperationException("BitBlt に失敗しました（セキュアデスクトップ中など）。");
             }
             // Finishes pending GDI work before the DIB memory is read directly.
