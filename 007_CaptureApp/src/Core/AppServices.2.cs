@@ -109,7 +109,10 @@ internal static class EditVersions
         // Without an original, the displayed file is used and the document gets no hash.
         var path = original?.FullPath ?? row.ImagePath;
         if (path is null || !File.Exists(path)) return null;
-        var image = ImageConvert.Load(path);
+        PixelBuffer image;
+        // A corrupt, unsupported or locked file counts as unreadable too.
+        try { image = ImageConvert.Load(path); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or OutOfMemoryException) { return null; }
         var hash = original is null ? null : Convert.ToHexString(original.Sha256).ToLowerInvariant();
         return (image, EditDocument.ForImage(row.Id.ToFileToken(), image.Width, image.Height, hash));
     }

@@ -162,7 +162,7 @@ internal sealed class GuideDialog : ThemedDialog
         var i = _list.SelectedIndex;
         var j = i + dir;
         // A negative i means nothing is selected; j outside the list would move past either end.
-        if (i < 0 || j < 0 || j >= _steps.Count) return;
+        if (_creating || i < 0 || j < 0 || j >= _steps.Count) return;
         (_steps[i], _steps[j]) = (_steps[j], _steps[i]);
         // The list is rebuilt from _steps so both keep the same order, and the selection follows
         // the moved step.
@@ -175,7 +175,7 @@ internal sealed class GuideDialog : ThemedDialog
     {
         var i = _list.SelectedIndex;
         // At least one step always stays, so an export never starts empty.
-        if (i < 0 || _steps.Count <= 1) return;
+        if (_creating || i < 0 || _steps.Count <= 1) return;
         _steps.RemoveAt(i);
         _list.Items.RemoveAt(i);
         // Selects the step that took its place, or the new last one; removing index 4 of 5 selects
@@ -185,8 +185,8 @@ internal sealed class GuideDialog : ThemedDialog
 
     private async Task CreateAsync()
     {
-        // _creating blocks a second click while the check awaits. It is cleared before the save
-        // dialog, so a cancelled save lets the user try again.
+        // _creating blocks a second click, and moving or removing steps, while the check awaits.
+        // It is cleared before the save dialog, so a cancelled save lets the user try again.
         if (_creating) return;
         _creating = true;
         try

@@ -58,6 +58,13 @@ public sealed class AppJobTests2 : IDisposable
         var search = All(form).OfType<TextBox>().Single(t => t.AccessibleName == "検索");
         Task Shows(params long[] cids) => Until(() => grid.Items.Select(r => r.Cid).OrderBy(c => c).SequenceEqual(cids));
 
+        await Shows(quote.Cid, bill.Cid);
+        grid.SelectCid(quote.Cid);   // 選んでいないタイルを右クリックすると、選択も詳細もそちらに替わる
+        var tile = (Rectangle)typeof(ThumbnailGrid).GetMethod("BoundsOf", Any)!.Invoke(grid, [grid.Items.ToList().FindIndex(r => r.Cid == bill.Cid)])!;
+        typeof(Control).GetMethod("OnMouseDown", Any)!.Invoke(grid, [new MouseEventArgs(MouseButtons.Right, 1, tile.X + tile.Width / 2, tile.Y + tile.Height / 2, 0)]);
+        Assert.Contains(All(form).OfType<Label>(), l => l.Text.Contains("請求書 B社"));
+        typeof(ToolStripManager).GetMethod("FireAppClicked", Any)!.Invoke(null, null);   // 出たメニューは、ほかの所のクリックと同じく閉じる
+
         search.Text = "5678";   // 読み取った文字（全文検索）
         await Shows(quote.Cid);
         search.Text = "請求";   // 題の短い語（部分一致）
