@@ -1,6 +1,6 @@
 namespace Capture.Storage;
 
-/// <summary>運用用ディレクトリの構造（設計書 5.1 / 5.2）。</summary>
+/// <summary>運用用ディレクトリの構造。</summary>
 public sealed class AppPaths
 {
     public AppPaths(string baseDirectory)
@@ -10,7 +10,7 @@ public sealed class AppPaths
         Base = Path.GetFullPath(baseDirectory);
     }
 
-    /// <summary>%LOCALAPPDATA%\CaptureApp（設計書 5.2）。</summary>
+    /// <summary>%LOCALAPPDATA%\CaptureApp。</summary>
     public static AppPaths Default() =>
         new(Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
@@ -28,7 +28,7 @@ public sealed class AppPaths
     public string LibraryDb => Path.Combine(Data, "library.db");
 }
 
-/// <summary>標準素材保存先（設計書 11.2）。ユーザープロファイル直下に置く。</summary>
+/// <summary>標準素材保存先。ユーザープロファイル直下に置く。</summary>
 public static class DefaultRoots
 {
     /// <summary>

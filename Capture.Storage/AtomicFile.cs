@@ -1,7 +1,7 @@
 namespace Capture.Storage;
 
 /// <summary>
-/// 一時ファイルへの書き込み → flush → 原子的な移動／置換（設計書 5.4 / 19.2）。
+/// 一時ファイルへの書き込み → flush → 原子的な移動／置換。
 /// 一時ファイル名は対象と同ディレクトリに作り、障害で残っても一覧/走査で除外できるようにする。
 /// </summary>
 public static class AtomicFile

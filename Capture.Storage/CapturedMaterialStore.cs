@@ -3,7 +3,7 @@ using Capture.Imaging;
 
 namespace Capture.Storage;
 
-/// <summary>1 つのルートへ保存するのに必要な識別情報（設計書 11.12）。</summary>
+/// <summary>1 つのルートへ保存するのに必要な識別情報。</summary>
 public sealed record RootBinding(string Path, Guid LibraryId);
 
 /// <summary>保存に共通する文脈（保存先ルート・端末コード・運用ディレクトリ・ファイルシステム）。</summary>
@@ -27,7 +27,7 @@ public sealed record ProjectRef(string ShortCode, string FolderName)
 }
 
 /// <summary>
-/// 素材保存の入力（設計書 11.4.0）。
+/// 素材保存の入力。
 ///
 /// 保存先ルート・library.id は <see cref="SaveContext"/> へ集約し、
 /// 要求ごとには持たない。

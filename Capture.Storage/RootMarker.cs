@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 
 namespace Capture.Storage;
 
-/// <summary>ルートフォルダの識別子。端末を跨ぐ台帳の突き合わせに使う（ドメイン 1.4）。</summary>
+/// <summary>ルートフォルダの識別子。端末を跨ぐ台帳の突き合わせに使う。</summary>
 /// <remarks>
 /// 保存先では <c>.capture-root.json</c> という隠し属性ファイルとして置く。
 /// </remarks>

@@ -3,10 +3,9 @@ namespace Capture.Storage;
 /// <summary>ルートを選べるかどうかの答え。選べる時はステージングの置き場も返す。</summary>
 public sealed record RootCheck(bool Allowed, string? Reason, StagingDecision? Staging);
 
-/// <summary>ルートを新しく使い始める入口。ダイアログが選んだ瞬間に通す（仕様書 8.5）。</summary>
+/// <summary>ルートを新しく使い始める入口。ダイアログが選んだ瞬間に通す。</summary>
 /// <remarks>
-/// ネットワーク上やFATなどACLを持てない場所はアプリの世界に入れず、その場で選べないようにする
-/// （23.3 の 16・17）。
+/// ネットワーク上やFATなどACLを持てない場所はアプリの世界に入れず、その場で選べないようにする。
 /// </remarks>
 public static class RootSetup
 {

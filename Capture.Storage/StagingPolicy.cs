@@ -11,7 +11,7 @@ public sealed class RootNotAllowedException : Exception
     }
 }
 
-/// <summary>ステージングの置き場を決める（仕様書 8.1）。要求どおりに置けないなら受けない。</summary>
+/// <summary>ステージングの置き場を決める。要求どおりに置けないなら受けない。</summary>
 public static class StagingPolicy
 {
     public const string VolumeStagingDirName = "CaptureApp-staging";

@@ -3,7 +3,7 @@ using Capture.Imaging;
 
 namespace Capture.Storage;
 
-/// <summary>版の保存結果。002 の NewVersion へそのまま渡す。</summary>
+/// <summary>版の保存結果。Capture.Data の NewVersion へそのまま渡す。</summary>
 public sealed record VersionSaveResult(
     CaptureFileName ImageName, long ImageSize, byte[] ImageSha256, DateTime ImageLastWriteUtc,
     string VersionsRelativeDirectory,
