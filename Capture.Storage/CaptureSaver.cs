@@ -69,8 +69,8 @@ public sealed class CaptureSaver
         staging = null;
         try
         {
-            var r = RootSetup.Check(binding.Path, isProtected, _ctx.App, _ctx.FileSystem);
-            if (!r.Allowed) return r.Reason;
+            var check = RootSetup.Check(binding.Path, isProtected, _ctx.App, _ctx.FileSystem);
+            if (!check.Allowed) return check.Reason;
 
             // The marker checks catch a different folder or medium mounted at the same path, a
             // missing marker, or a normal/protected mix-up.
@@ -84,7 +84,7 @@ public sealed class CaptureSaver
             if (marker.IsProtected != isProtected)
                 return "保存先の種類（通常／保護）が設定と違います: " + binding.Path;
 
-            staging = r.Staging;
+            staging = check.Staging;
             return null;
         }
         catch (Exception ex) when (IsRootProblem(ex)) { return ex.Message; }

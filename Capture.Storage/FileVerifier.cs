@@ -11,8 +11,8 @@ public static class FileVerifier
     private const FileAttributes RecallOnOpen = (FileAttributes)0x0004_0000;
     private const FileAttributes RecallOnDataAccess = (FileAttributes)0x0040_0000;
 
-    public static bool IsCloudOnly(FileAttributes a) =>
-        (a & (FileAttributes.Offline | RecallOnOpen | RecallOnDataAccess)) != 0;
+    public static bool IsCloudOnly(FileAttributes attributes) =>
+        (attributes & (FileAttributes.Offline | RecallOnOpen | RecallOnDataAccess)) != 0;
 
     public static VerifyResult Verify(string path, long expectedSize, ReadOnlySpan<byte> expectedSha256,
         CancellationToken ct = default)
