@@ -1,6 +1,6 @@
 namespace Capture.Data;
 
-/// <summary>The result of adding a new capture file version (docs/capture-record-schema.md §3.3).</summary>
+/// <summary>The result of adding a new capture file version.</summary>
 /// <param name="RootId">The root the version file lives under (a capture may have versions in more than one root).</param>
 public sealed record CaptureFile(
     long Fid,

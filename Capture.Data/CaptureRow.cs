@@ -4,13 +4,12 @@ namespace Capture.Data;
 
 /// <summary>
 /// Projection of one <c>captures</c> row with file-derived path fields resolved from the current
-/// <c>capture_file</c> and its storage root — the unit re-indexing reads
-/// (docs/capture-record-schema.md §3.4).
+/// <c>capture_file</c> and its storage root — the unit re-indexing reads.
 /// </summary>
 /// <param name="Cid">The local integer id (not a domain value — only Data knows it).</param>
 /// <param name="RootId">
 /// The root the path fields are relative to, or <c>null</c> when the capture was imported but its
-/// content has not been placed yet (vdb §5.16 metadata-first import) — such a capture appears in
+/// content has not been placed yet (metadata-first import) — such a capture appears in
 /// <c>Items</c>, <c>Snapshot</c>, <c>ItemInfo</c>, and <c>DeletedItems</c>, and carries no
 /// <see cref="CaptureFile"/> until the content is adopted into a root.
 /// </param>
@@ -34,7 +33,7 @@ public sealed record CaptureRow(
     string? CaptureMetaJson,
     /// <summary>
     /// The capture's project id — <see cref="Capture.Domain.ProjectScope.General"/> for
-    /// General-project captures. docs/library-projects-scope-design.md §5.2.
+    /// General-project captures.
     /// </summary>
     Guid ProjectId,
     /// <summary>
@@ -47,7 +46,7 @@ public sealed record CaptureRow(
     /// deletion timestamp. Live queries (<see cref="ICaptureIndex.Items"/>, <see cref="ICaptureIndex.Snapshot"/>,
     /// <see cref="ICaptureIndex.ItemInfo"/>) filter <c>state = 'live'</c> and therefore always see
     /// <c>DeletedAt = null</c>; <see cref="ICaptureIndex.DeletedItems"/> filters <c>state = 'deleted'</c>
-    /// and therefore always has a non-null <c>DeletedAt</c>. docs/library-content-design.md §5.5.
+    /// and therefore always has a non-null <c>DeletedAt</c>.
     /// </summary>
     DateTimeOffset? DeletedAt,
     long? RootId,

@@ -1,7 +1,7 @@
 namespace Capture.Data;
 
 /// <summary>The on-disk schema is newer than this build understands — refuse to open rather
-/// than risk corrupting it, and ask the user to upgrade the app (data §2.3).</summary>
+/// than risk corrupting it, and ask the user to upgrade the app.</summary>
 public sealed class DatabaseNewerThanAppException : Exception
 {
     public DatabaseNewerThanAppException(int dbVersion, int appVersion)

@@ -6,11 +6,11 @@ using Microsoft.Data.Sqlite;
 
 namespace Capture.Data;
 
-// ドロワー（一覧）の読み出しと操作。仕様の根拠は .docs/specification.md §5.2, §5.4, §10, §17。
+// ドロワー（一覧）の読み出しと操作。
 public sealed partial class LibraryDb
 {
     // 本体ファイルの行が無くても行が出るのは、縮小フォールバックの行（本体ファイルを持たない）も
-    // 一覧に入るからである（仕様 §16.1）。
+    // 一覧に入るからである。
     private const string RowSelect =
 @"SELECT c.cid, c.capture_id, c.created_utc, c.tz_offset_min, c.type, c.title, c.description, c.source_app, c.source_title,
        c.width, c.height, c.dpi_scale, c.is_starred, c.current_version, c.file_state, c.classification, c.capture_meta,
@@ -115,7 +115,7 @@ LEFT JOIN roots r ON r.root_id = f.root_id";
         return new RootRecord(r.GetInt64(0), Compat.GuidFromBigEndian((byte[])r[1]), r.GetString(2), r.GetInt64(3) != 0);
     }
 
-    /// <summary>選択行（プロジェクト変更・削除の対象。仕様 §4.3）。</summary>
+    /// <summary>選択行（プロジェクト変更・削除の対象）。</summary>
     public CaptureRow? Get(long cid)
     {
         // There is no deleted_utc filter here, so trashed captures are returned too.
@@ -171,7 +171,7 @@ LEFT JOIN roots r ON r.root_id = f.root_id";
 
     private static string? Str(SqliteDataReader r, int i) => r.IsDBNull(i) ? null : r.GetString(i);
 
-    // ---------- ステータスバー（仕様 §10.3） ----------
+    // ---------- ステータスバー ----------
 
     public LibraryStats GetStats()
     {
@@ -187,7 +187,7 @@ LEFT JOIN roots r ON r.root_id = f.root_id";
         return new LibraryStats(r.GetInt32(0), r.GetInt64(1), r.GetInt32(2));
     }
 
-    // ---------- ファイルとハッシュ照合（整合性・仕様 §12.5） ----------
+    // ---------- ファイルとハッシュ照合（整合性） ----------
 
     /// <summary>キャプチャのファイルすべて（各版の画像と編集データ）。</summary>
     public IReadOnlyList<CaptureFile> GetFiles(long cid)
@@ -372,7 +372,7 @@ INSERT INTO change_log(entity, entity_id, op, fields, created_utc, device_id) VA
         return paths;
     }
 
-    // ---------- タグ（仕様 §5.3, §6.1） ----------
+    // ---------- タグ ----------
 
     public static string NormalizeTag(string name) => name.Normalize(NormalizationForm.FormKC).Trim().ToLowerInvariant();
 

@@ -6,10 +6,10 @@ using Microsoft.Data.Sqlite;
 
 namespace Capture.Data;
 
-// Library.db は、WAL モードの SQLite（.docs/specification.md §3.2, §13.1）。
+// Library.db は、WAL モードの SQLite。
 // 版が古ければ退避スナップショットを取ってから 1 版ずつ上げる（版 0＝新規作成のときは取らない）。
 // 版が上がっているのを見た（DB が先に新しくなっていた）ときは、ファイルを読み取り専用で開き、
-// 書き込む操作を止める（仕様 §13.4）。アプリは自分より版の高い DB を黙って直さない。
+// 書き込む操作を止める。アプリは自分より版の高い DB を黙って直さない。
 public sealed partial class LibraryDb : IDisposable
 {
     /// <summary>SQLite の最低版。tokenize='trigram' と contentless_delete=1 に要る。</summary>
@@ -56,7 +56,7 @@ public sealed partial class LibraryDb : IDisposable
             int version = UserVersion(conn);
             if (version > currentVersion)
             {
-                // 新しすぎる DB を黙って古い実装で上げると壊す（仕様 §13.1）。読み取り専用で開く。
+                // 新しすぎる DB を黙って古い実装で上げると壊す。読み取り専用で開く。
                 conn.Dispose();
                 var ro = new SqliteConnection(new SqliteConnectionStringBuilder
                 {
@@ -103,7 +103,7 @@ public sealed partial class LibraryDb : IDisposable
 
     public int Version => UserVersion(_conn);
 
-    // ---------- 接続確認（仕様 §2.3「接続のたび」） ----------
+    // ---------- 接続確認（接続のたび） ----------
 
     public SqliteInfo GetSqliteInfo()
     {
@@ -127,7 +127,7 @@ public sealed partial class LibraryDb : IDisposable
         return new SqliteInfo(v, trigram, parsed >= MinimumSqlite);
     }
 
-    // ---------- スナップショット（版上げの直前。仕様 §13.5） ----------
+    // ---------- スナップショット（版上げの直前） ----------
 
     public static string Snapshot(SqliteConnection conn, string directory, string label)
         => Snapshot(conn, directory, label, DateTime.UtcNow);
@@ -230,7 +230,7 @@ public sealed partial class LibraryDb : IDisposable
         return (Compat.GuidFromBigEndian((byte[])r[0]), r.GetString(1));
     }
 
-    /// <summary>未分類プロジェクト。無ければ作る（仕様 §4.1, §4.5）。</summary>
+    /// <summary>未分類プロジェクト。無ければ作る。</summary>
     public Guid EnsureUnclassifiedProject(DateTimeOffset now)
     {
         ThrowIfReadOnly();
@@ -272,7 +272,7 @@ public sealed partial class LibraryDb : IDisposable
 
     /// <summary>
     /// 登録 1 行（captures・files・versions・change_log を 1 トランザクションで）。縮小フォールバックの
-    /// 記録も同じ経路を通す（仕様 §16.1）。
+    /// 記録も同じ経路を通す。
     /// </summary>
     public long Register(RegisterCapture r)
     {
@@ -310,7 +310,7 @@ SELECT last_insert_rowid();";
             cid = Convert.ToInt64(cmd.ExecuteScalar(), CultureInfo.InvariantCulture);
         }
 
-        // フォールバックは本体ファイル・保全 hash を持たない（仕様 §16.1）。
+        // フォールバックは本体ファイル・保全 hash を持たない。
         long? fileId = null;
         if (!r.IsFallback)
         {

@@ -3,10 +3,10 @@ using Capture.Domain;
 namespace Capture.Data;
 
 /// <summary>Everything needed to register one capture row and mirror it into FTS.</summary>
-/// <remarks>AH-06/CH-07: the device and project ids are explicit — sync (later) applies pulled
+/// <remarks>The device and project ids are explicit — sync (later) applies pulled
 /// captures and the BAT fallback stamps its own identity, so neither can assume the operator's
 /// envelope. <c>CaptureMetaJson</c> is the analyzer's meta.json verbatim; the store stores it
-/// opaquely (order, CRC stamps, the lot — spec/03_architecture.md §15.2).</remarks>
+/// opaquely (order, CRC stamps, the lot).</remarks>
 public sealed record RegisterCapture(
     CaptureId Id,
     DateTimeOffset CreatedAt,

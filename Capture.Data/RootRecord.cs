@@ -1,4 +1,4 @@
 namespace Capture.Data;
 
-/// <summary>One row of the <c>roots</c> table (docs/library-content-design.md §4.2).</summary>
+/// <summary>One row of the <c>roots</c> table.</summary>
 public sealed record RootRecord(long RootId, Guid LibraryId, string Path, bool IsProtected);
