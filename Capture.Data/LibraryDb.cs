@@ -237,7 +237,7 @@ public sealed partial class LibraryDb : IDisposable
         using (var find = _conn.CreateCommand())
         {
             find.CommandText = "SELECT project_id FROM projects WHERE short_code = $c;";
-            find.Parameters.AddWithValue("$c", "00000");
+            find.Parameters.AddWithValue("$c", CrockfordCode.UnclassifiedProjectCode);
             if (find.ExecuteScalar() is byte[] b)
                 return Compat.GuidFromBigEndian(b);
         }
@@ -247,8 +247,8 @@ public sealed partial class LibraryDb : IDisposable
         cmd.CommandText = "INSERT INTO projects(project_id, short_code, name, folder_name, created_utc, updated_utc)"
                         + " VALUES ($id, $c, '未分類', $f, $t, $t);";
         cmd.Parameters.AddWithValue("$id", id.ToByteArray(bigEndian: true));
-        cmd.Parameters.AddWithValue("$c", "00000");
-        cmd.Parameters.AddWithValue("$f", "_未分類_00000");
+        cmd.Parameters.AddWithValue("$c", CrockfordCode.UnclassifiedProjectCode);
+        cmd.Parameters.AddWithValue("$f", CaptureLayout.UnclassifiedFolderName);
         cmd.Parameters.AddWithValue("$t", now.ToUnixTimeMilliseconds());
         cmd.ExecuteNonQuery();
         return id;
