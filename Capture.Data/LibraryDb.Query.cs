@@ -286,7 +286,7 @@ LIMIT $n;";
             null, now, "restore", reindex: false);
 
     private void UpdateEach(IReadOnlyCollection<long> cids, string sql, object? value,
-                            DateTimeOffset now, string source, bool reindex)
+                            DateTimeOffset now, string op, bool reindex)
     {
         ThrowIfReadOnly();
         using var tx = _conn.BeginTransaction();
@@ -303,7 +303,7 @@ LIMIT $n;";
                 cmd.Parameters.AddWithValue("$cid", cid);
                 cmd.ExecuteNonQuery();
             }
-            LogChange(tx, cid, source, now);
+            LogChange(tx, cid, op, now);
             if (reindex) Reindex(cid, tx);
         }
         tx.Commit();
