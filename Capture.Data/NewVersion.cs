@@ -9,13 +9,13 @@ public sealed record NewVersion(
     int ParentVersion,                 // version this was edited from
     Guid DeviceId,                     // this machine's install GUID
     DateTimeOffset CreatedAt,
-    long RootId,                       // original capture's CID (lineage root)
-    string RelativeDirectory,          // folder relative to ImageOutputFolder — base's folder
+    long RootId,                       // storage root the new files live under
+    string RelativeDirectory,          // folder relative to the root — base's folder
     string ImageFileName,
     long ImageSize,
     byte[] ImageSha256,
     DateTime ImageLastWriteUtc,
-    string VersionsRelativeDirectory,  // versions folder relative to ImageOutputFolder
+    string VersionsRelativeDirectory,  // versions folder relative to the root
     string EditFileName,
     long EditSize,
     byte[] EditSha256,
