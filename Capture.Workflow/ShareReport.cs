@@ -4,7 +4,7 @@ namespace Capture.Workflow;
 
 /// <summary>
 /// <para>
-/// Detected information suitable for collective descriptions (From Capture_specification.md §2.31)
+/// Detected information suitable for collective descriptions
 /// </para>
 /// <para>
 /// One image's report. What description content was found in the OCR text and is worth warning about when making it public (it does not delete, and only warns)
@@ -22,7 +22,7 @@ public sealed record ShareIssue(
 {
     /// <summary>
     /// <para>
-    /// One-line explanation (From Capture_specification.md §2.31)
+    /// One-line explanation
     /// </para>
     /// <para>
     /// The lead text shown/logged for this entry
@@ -40,9 +40,6 @@ public sealed record ShareIssue(
 
 /// <summary>
 /// <para>
-/// From Capture_specification.md §2.31
-/// </para>
-/// <para>
 /// The report of the whole distribution candidate
 /// </para>
 /// </summary>
@@ -52,9 +49,6 @@ public sealed record ShareReport(IReadOnlyList<ShareIssue> Issues, int NotRead, 
     public bool HasIssues => Issues.Count > 0;
 
     /// <summary>
-    /// <para>
-    /// From Capture_specification.md §2.31
-    /// </para>
     /// <para>
     /// A summary text for logging and display (up to maxLines lines)
     /// </para>
@@ -73,18 +67,12 @@ public sealed record ShareReport(IReadOnlyList<ShareIssue> Issues, int NotRead, 
 
 /// <summary>
 /// <para>
-/// From Capture_specification.md §2.31
-/// </para>
-/// <para>
 /// The distribution-candidate inspection (we only warn, we don't delete them unconditionally)
 /// </para>
 /// </summary>
 public static class ShareCheck
 {
     /// <summary>
-    /// <para>
-    /// From Capture_specification.md §2.31
-    /// </para>
     /// <para>
     /// Find the information suitable for the image group (Layout search for long sentences + OCR mistake correction + stratified search)
     /// </para>
