@@ -79,10 +79,10 @@ public sealed record SearchQuery(IReadOnlyList<string> Terms)
     /// </summary>
     public string? ToFtsMatch()
     {
-        IReadOnlyList<string> probe = IndexedTerms;
-        return probe.Count == 0
+        IReadOnlyList<string> indexed = IndexedTerms;
+        return indexed.Count == 0
             ? null
-            : string.Join(" AND ", probe.Select(t => $"\"{t.Replace("\"", "\"\"")}\""));
+            : string.Join(" AND ", indexed.Select(t => $"\"{t.Replace("\"", "\"\"")}\""));
     }
 
     /// <summary>

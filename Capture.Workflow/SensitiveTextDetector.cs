@@ -58,10 +58,10 @@ public static partial class SensitiveTextDetector
             if (layout.Value.Length == 0) continue;
             var spans = new List<(int Start, int End, SensitiveKind Kind)>();
             Collect(layout.Value, options, keywords, spans);
-            foreach (var (reStart, reEnd, kind) in Merge(spans))
+            foreach (var (start, end, kind) in Merge(spans))
             {
-                var value = layout.Value[reStart..reEnd];
-                var boxOpt = layout.BoxOf(reStart, reEnd);
+                var value = layout.Value[start..end];
+                var boxOpt = layout.BoxOf(start, end);
                 if (boxOpt is not { } box) continue;   // no word covers the span, nothing to redact
                 // Padding is 12% of the box height, but never below 2.
                 var pad = Math.Max(2d, box.Height * 0.12);

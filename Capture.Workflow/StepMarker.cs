@@ -34,13 +34,13 @@ public static class StepMarkers
             by = click.Y - crop.Y - half;
             bw = bh = 2 * half;
         }
-        var bx2 = bx - badge * 0.15;
-        var by2 = by - badge * 0.15;
+        var badgeX = bx - badge * 0.15;
+        var badgeY = by - badge * 0.15;
         // Math.Max keeps the clamp range valid when the crop is narrower than the badge, since
         // Math.Clamp throws when min exceeds max.
-        bx2 = Math.Clamp(bx2, badge / 2, Math.Max(badge / 2, crop.Width - badge / 2));
-        by2 = Math.Clamp(by2, badge / 2, Math.Max(badge / 2, crop.Height - badge / 2));
-        return new(hasBox, bx, by, bw, bh, bx2, by2, badge);
+        badgeX = Math.Clamp(badgeX, badge / 2, Math.Max(badge / 2, crop.Width - badge / 2));
+        badgeY = Math.Clamp(badgeY, badge / 2, Math.Max(badge / 2, crop.Height - badge / 2));
+        return new(hasBox, bx, by, bw, bh, badgeX, badgeY, badge);
     }
 
     /// <summary>Crop rectangle (monitor coordinates) to encode for a step.</summary>
