@@ -105,7 +105,7 @@ public static partial class StepDescriber
 
         // Each when guard covers its whole or-pattern; other actions on guarded roles get the
         // generic default line.
-        string text = role switch
+        return role switch
         {
             PushButton or ButtonDropDown or ButtonMenu or ButtonDropDownGrid or
                 SplitButton or OutlineButton =>
@@ -127,7 +127,6 @@ public static partial class StepDescriber
             Slider or SpinButton => $"［{cleanName}］を操作します。",
             _ => $"「{cleanName}」を{verb}。",
         };
-        return text;
     }
 
     // MSAA Name → display text: strip the accelerator text after TAB, the
