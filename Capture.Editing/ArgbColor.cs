@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 
 namespace Capture.Editing;
 
-/// <summary>文書に書く色。値は 0〜255（ドキュメント §9）。</summary>
+/// <summary>文書に書く色。値は 0〜255。</summary>
 [JsonConverter(typeof(ArgbColorJsonConverter))]
 public readonly record struct ArgbColor(byte A, byte R, byte G, byte B)
 {

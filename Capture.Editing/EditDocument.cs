@@ -4,7 +4,7 @@ using Capture.Imaging;
 
 namespace Capture.Editing;
 
-/// <summary>注釈セッションのファイル形式（ドキュメント §9）。</summary>
+/// <summary>注釈セッションのファイル形式。</summary>
 public sealed record EditDocument
 {
     /// <summary>形式名（.capture.json と同じ規約）。</summary>

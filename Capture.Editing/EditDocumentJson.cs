@@ -4,7 +4,7 @@ using System.Text.Json.Serialization.Metadata;
 
 namespace Capture.Editing;
 
-/// <summary>注釈ファイルの読み書き（ドキュメント §9）。</summary>
+/// <summary>注釈ファイルの読み書き。</summary>
 public static class EditDocumentJson
 {
     /// <summary>既存の .capture.json と同じ作法：camelCase、書く側の省略は端の値でも書く、未知の値で読み込みを止めない。</summary>

@@ -1,6 +1,6 @@
 namespace Capture.Editing;
 
-/// <summary>編集状態の履歴（Undo/Redo）。項目はイミュータブルなので、状態の参照だけを積む（ドキュメント §7）。</summary>
+/// <summary>編集状態の履歴（Undo/Redo）。項目はイミュータブルなので、状態の参照だけを積む。</summary>
 public sealed class EditHistory
 {
     /// <summary>

@@ -1,6 +1,6 @@
 namespace Capture.Editing;
 
-/// <summary>注釈の当たり判定と、ドラッグ中に出す形の数（ドキュメント §8、§12.4）。画像座標で計算する。</summary>
+/// <summary>注釈の当たり判定と、ドラッグ中に出す形の数。画像座標で計算する。</summary>
 public static class Geometry
 {
     /// <summary>p から線分 A–B までの距離。</summary>
@@ -94,7 +94,7 @@ public static class Geometry
         ];
     }
 
-    /// <summary>つまみを to まで動かした矩形。constrain（Shift）は角のつまみで対角を固定した正方形にする（ドキュメント §8.4）。</summary>
+    /// <summary>つまみを to まで動かした矩形。constrain（Shift）は角のつまみで対角を固定した正方形にする。</summary>
     public static RectD ResizeBox(RectD r, int handle, PointD to, bool constrain)
     {
         var left = r.X;

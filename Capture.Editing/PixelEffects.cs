@@ -2,7 +2,7 @@ using Capture.Imaging;
 
 namespace Capture.Editing;
 
-/// <summary>ぼかしとモザイクの画素処理（ドキュメント §8.6）。
+/// <summary>ぼかしとモザイクの画素処理。
 /// 書き出しとプレビューの両方から呼ぶので、結果はバイト単位で一致する（書き出しの再現性）。</summary>
 public static class PixelEffects
 {
