@@ -248,7 +248,7 @@ static class Commands
         ],
     };
 
-    /// <summary>RegisterHotKey＋MOD_NOREPEAT（仕様書 16.1）。撮影キーを押すとカーソルのあるモニタをすぐ撮る。</summary>
+    /// <summary>RegisterHotKey＋MOD_NOREPEAT。撮影キーを押すとカーソルのあるモニタをすぐ撮る。</summary>
     public static int Hotkey(Options o)
     {
         // 既定キーのOSへの登録は、このコマンドでだけ行う。

@@ -6,7 +6,7 @@ using System.Text;
 using Capture.Imaging;
 using Capture.Poc;
 
-// capture-poc — 計画書 §5.2/§5.4 の性能検証 CLI。
+// capture-poc — 性能検証 CLI。
 // 計測本体（フレーム取得 → 差分 → PNG → アトミック書き込み）は Capture.Imaging /
 // Capture.Storage の本番クラスを使う。ここは検証専用の薄い入り口。
 Console.OutputEncoding = Encoding.UTF8;
