@@ -149,7 +149,7 @@ internal static class TextureReader
         using IDXGIFactory1 factory = DXGI.CreateDXGIFactory1<IDXGIFactory1>();
         for (uint a = 0; factory.EnumAdapters1(a, out IDXGIAdapter1 adapter).Success; a++)
         {
-            for (uint o = 0; ((IDXGIAdapter)adapter).EnumOutputs(o, out IDXGIOutput output).Success; o++)
+            for (uint o = 0; adapter.EnumOutputs(o, out IDXGIOutput output).Success; o++)
             {
                 if (output.Description.Monitor == m.Handle)
                 {
