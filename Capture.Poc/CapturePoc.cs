@@ -201,7 +201,7 @@ internal sealed class DdaCapturer : ICapturer
             sw.Restart();
 
             PixelBuffer? stale = null;
-            Nullable<TimeSpan> firstTex = null;
+            TimeSpan? firstTex = null;
             int tried = 0;
             // Up to five waits of 200 ms each, so at most about one second of waiting when the
             // screen is idle.
