@@ -2,13 +2,13 @@ using System.Globalization;
 
 namespace Capture.Domain;
 
-/// <summary>01_ボルト構造仕様書 §3／キャプチャアーキテクチャ設計 §2・§4 のフォルダ命名規則。</summary>
+/// <summary>フォルダ命名規則。</summary>
 public static class CaptureLayout
 {
     public const string VersionsDirName = ".versions";
     public const string SystemDirName = "_system";
     public const string RootMarkerFileName = ".capture-root.json";
-    /// <summary>閲覧者が開始しプロジェクトコードが無いキャプチャの既定保存先（仕様書 §3）。</summary>
+    /// <summary>閲覧者が開始しプロジェクトコードが無いキャプチャの既定保存先。</summary>
     public const string UnclassifiedFolderName = "_未分類_00000";
 
     public const int MaxDisplayNameLength = 20;

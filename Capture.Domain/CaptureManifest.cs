@@ -1,6 +1,6 @@
 namespace Capture.Domain;
 
-/// <summary>キャプチャ成果物の出所。仕様書 §5 `_system/captures.db` の `kind` 列と値を揃える。</summary>
+/// <summary>キャプチャ成果物の出所。`_system/captures.db` の `kind` 列と値を揃える。</summary>
 public enum CaptureKind
 {
     /// <summary>

@@ -1,7 +1,7 @@
 namespace Capture.Domain;
 
 /// <summary>
-/// 格付規則の照会。条文は RULES.md「1. 格付」。
+/// 格付規則の照会。
 /// </summary>
 public static class ClassificationRules
 {

@@ -13,7 +13,7 @@ public static partial class CrockfordCode
     public const string Alphabet = "0123456789ABCDEFGHJKMNPQRSTVWXYZ";
     public const int DeviceCodeLength = 4;
     public const int ProjectCodeLength = 5;
-    /// <summary>閲覧者開始のキャプチャの既定プロジェクト（仕様書 §2）。</summary>
+    /// <summary>閲覧者開始のキャプチャの既定プロジェクト。</summary>
     public const string UnclassifiedProjectCode = "00000";
 
     public static string NewDeviceCode() => Generate(DeviceCodeLength, null);
