@@ -258,8 +258,8 @@ internal sealed partial class StepRecorder
                 StepElement? element = null;
                 if (UiAccess.At(p.X, p.Y) is { } found)
                 {
-                    var (role, name, flag, bounds) = found;
-                    element = new StepElement(role, name, flag,
+                    var (role, name, isPassword, bounds) = found;
+                    element = new StepElement(role, name, isPassword,
                         bounds is { } r ? new Rect32(r.Left, r.Top, r.Width, r.Height) : null);
                 }
                 tcs.TrySetResult(element);
