@@ -160,7 +160,7 @@ internal sealed class AppServices : IDisposable
     {
         try
         {
-            var m = RootSetup.Initialize(path, Device.DeviceCode, isProtected, Paths, FileSystem);
+            var marker = RootSetup.Initialize(path, Device.DeviceCode, isProtected, Paths, FileSystem);
             // 0 means the root is not recorded in the DB.
             long rootId = 0;
             if (db is { IsReadOnly: false })
@@ -169,11 +169,11 @@ internal sealed class AppServices : IDisposable
                 {
                     // 同期フォルダの中なら "onedrive" として記録する
                     string purpose = FileSystem.IsInsideSyncRoot(path) ? "onedrive" : "local";
-                    rootId = db.EnsureRoot(m.LibraryId, path, purpose, isProtected, now);
+                    rootId = db.EnsureRoot(marker.LibraryId, path, purpose, isProtected, now);
                 }
                 catch (Microsoft.Data.Sqlite.SqliteException ex) { giveUpDb(ex); }
             }
-            return new RootInfo(path, m.LibraryId, rootId, isProtected, null);
+            return new RootInfo(path, marker.LibraryId, rootId, isProtected, null);
         }
         catch (Exception ex) when (ex is RootNotAllowedException or InvalidDataException or IOException or UnauthorizedAccessException)
         {
