@@ -81,8 +81,7 @@ internal sealed class AppController : ApplicationContext
             services.UpdateSettings(s => s with { FirstRunCompleted = true });
         }
 
-        const string op = "app";
-        AppLog.Info(op, $"起動 v{Application.ProductVersion} 保存先={AppLog.Mask(services.NormalRoot.Path)} DB={(services.Library.IsAvailable ? "ok" : "なし")}");
+        AppLog.Info("app", $"起動 v{Application.ProductVersion} 保存先={AppLog.Mask(services.NormalRoot.Path)} DB={(services.Library.IsAvailable ? "ok" : "なし")}");
     }
 
     public AppServices Services { get; }
@@ -253,13 +252,12 @@ internal sealed class AppController : ApplicationContext
 
         foreach (var preset in Services.Settings.RegionPresets)
         {
-            var p = preset;
-            items.Add(new ToolStripMenuItem("定型範囲：" + p.Name, null, async (_, _) =>
+            items.Add(new ToolStripMenuItem("定型範囲：" + preset.Name, null, async (_, _) =>
             {
                 await Task.Delay(180);
                 // Presets skip the overlay and go through CaptureFixedAsync, which grabs the
                 // screen directly.
-                await CaptureFixedAsync(Rect32.From(p.Rect), CaptureKind.Region);
+                await CaptureFixedAsync(Rect32.From(preset.Rect), CaptureKind.Region);
             }));
         }
     }
@@ -578,7 +576,7 @@ internal sealed class AppController : ApplicationContext
                 px.Width, px.Height,
                 save.IsFallback ? 0 : root.RootId, save.RelativeDirectory, save.FileName.ToString(),
                 save.Size, save.Sha256, save.IsFallback, meta,
-                new DateTime?(save.LastWriteUtc),
+                save.LastWriteUtc,
                 Title: string.IsNullOrWhiteSpace(options.Title) ? null : options.Title,
                 SourceApp: recordSource && !string.IsNullOrEmpty(source?.ProcessName) ? source!.ProcessName : null,
                 SourceTitle: recordSource && !string.IsNullOrEmpty(source?.Title) ? source!.Title : null,
@@ -595,8 +593,7 @@ internal sealed class AppController : ApplicationContext
 
         // One greppable line per capture, with every number that tells where the time went.
         // 測定値は 1 行に全部。
-        const string op = "capture";
-        AppLog.Perf(op, sw.Elapsed.TotalMilliseconds,
+        AppLog.Perf("capture", sw.Elapsed.TotalMilliseconds,
             $"{kind} {px.Width}x{px.Height} grab={grabbed.TotalMilliseconds:F0} " +
             $"save={save.Timings.Total.TotalMilliseconds:F0} clip={clipMs:F0} db={dbMs:F0} " +
             $"fallback={save.IsFallback} dbok={(capId is null ? "失敗" : "ok")}");

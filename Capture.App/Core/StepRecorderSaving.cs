@@ -35,7 +35,7 @@ internal sealed partial class StepRecorder
                 ["click"] = new[] { step.Click.X - step.Crop.X, step.Click.Y - step.Crop.Y },
             };
             var row = (await _app.StoreCaptureAsync(image, step.Crop, kind, "Steps", source, Stopwatch.StartNew(), TimeSpan.Zero,
-                new AppController.StoreOptions(false, false, false, $"手順 {step.Index + 1}", _tag, meta, false, _classification))).Item1;
+                new AppController.StoreOptions(false, false, false, $"手順 {step.Index + 1}", _tag, meta, false, _classification))).Row;
             step.Row = row;
             if (row is null)
             {
