@@ -854,7 +854,7 @@ internal sealed class AppController : ApplicationContext
     public void BuildGuide(IReadOnlyList<CaptureRow> rows, IWin32Window? owner) =>
         GuideDialog.Run(this, rows, owner);
 
-    /// <summary>Delivered by <see cref="SingleInstance"/> when a second copy is started with args.</summary>
+    /// <summary>Delivered by <see cref="Program"/> when a second copy is started with args.</summary>
     public void HandleCommandLine(string[] args)
     {
         // Posted to the UI context, since the captures and forms started here must run there.
