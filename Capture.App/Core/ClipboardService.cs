@@ -55,11 +55,11 @@ internal static class ClipboardService
         }
         // copy: true keeps the data after the app exits. SetDataObject itself tries 5 times, 60 ms
         // apart, before throwing.
-        return Retry(() => Clipboard.SetDataObject(data, true, retryTimes: 5, retryDelay: 60));
+        return TryWrite(() => Clipboard.SetDataObject(data, true, retryTimes: 5, retryDelay: 60));
     }
 
     public static bool SetText(string text)
-        => !string.IsNullOrEmpty(text) && Retry(() => Clipboard.SetDataObject(new DataObject(DataFormats.UnicodeText, text), true, 5, 60));
+        => !string.IsNullOrEmpty(text) && TryWrite(() => Clipboard.SetDataObject(new DataObject(DataFormats.UnicodeText, text), true, 5, 60));
 
     public static bool SetFiles(IEnumerable<string> paths)
     {
@@ -67,7 +67,7 @@ internal static class ClipboardService
         foreach (var p in paths) list.Add(p);
         // An empty list returns false without touching the clipboard.
         if (list.Count == 0) return false;
-        return Retry(() => Clipboard.SetFileDropList(list));
+        return TryWrite(() => Clipboard.SetFileDropList(list));
     }
 
     static MemoryStream Dword(int value) => new(BitConverter.GetBytes(value));
@@ -75,7 +75,7 @@ internal static class ClipboardService
     /// <summary>
     /// Runs the action once. Failures become false plus a warning and never escape.
     /// </summary>
-    static bool Retry(Action action)
+    static bool TryWrite(Action action)
     {
         try { action(); return true; }
         catch (ExternalException ex)
