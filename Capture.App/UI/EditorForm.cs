@@ -84,7 +84,7 @@ internal sealed class EditorForm : Form
         _history = new EditHistory(doc, 300);
         _canvas = new EditorCanvas(original, _history) { Dock = DockStyle.Fill };
 
-        // ツールの初期値は設定から（形は前回の、色は前回の色を引き継ぐ。DESIGN §2.7）
+        // ツールの初期値は設定から（形は前回の、色は前回の色を引き継ぐ）
         var ed = services.Settings.Editor;
         if (ArgbColor.TryParse(ed.Color, out var savedColor)) _canvas.Style.Color = savedColor;
         _canvas.Style.Width = ed.StrokeWidth;
@@ -136,7 +136,7 @@ internal sealed class EditorForm : Form
     private string WindowTitle() =>
         (_history.IsDirty ? "● " : "") + CaptureTitles.Display(_row.Title, _row.SourceTitle, _row.Kind) + " — Capture エディタ";
 
-    // --- UI 構築（DESIGN §8.1 のレイアウト）---
+    // --- UI 構築 ---
 
     private void BuildUi()
     {
@@ -339,7 +339,7 @@ internal sealed class EditorForm : Form
 
     private void BuildProperties()
     {
-        // 色（使いやすい色セットから選べる。好みの色も選べる。DESIGN §14）
+        // 色（使いやすい色セットから選べる。好みの色も選べる）
         var swatches = new FlowLayoutPanel { Width = 230, AutoSize = true, MaximumSize = new Size(232, 0), BackColor = Color.Transparent };
         foreach (var c in Palette.Swatches)
         {
@@ -505,7 +505,7 @@ internal sealed class EditorForm : Form
         }
         Section("align", "そろえる", align);
 
-        // 仕上げ（最終画像への効果：枠・角丸・余白・影。DESIGN §4.5）
+        // 仕上げ（最終画像への効果：枠・角丸・余白・影）
         var finishGrid = new TableLayoutPanel { ColumnCount = 2, AutoSize = true, BackColor = Color.Transparent };
         void Row(string label, Control c)
         {
@@ -719,12 +719,12 @@ internal sealed class EditorForm : Form
     private async Task<bool> SaveAsync()
     {
         if (_saving) return false;
-        // 文字入力中の保存でもその文字を注釈に入れる（DESIGN §8.5）
+        // 文字入力中の保存でもその文字を注釈に入れる
         _canvas.CommitInline();
         if (!_history.IsDirty) return true;
         if (!CanSaveInPlace)
         {
-            // 保存できない場合は元データを動かさず書き出しに回す（DESIGN §5.5）
+            // 保存できない場合は元データを動かさず書き出しに回す
             Export();
             return false;
         }
@@ -744,7 +744,7 @@ internal sealed class EditorForm : Form
                 case EditSaveFailure.None:
                     break;
                 case EditSaveFailure.NotInPlace:
-                    // 保存できない場合は元データを動かさず書き出しに回す（DESIGN §5.5）
+                    // 保存できない場合は元データを動かさず書き出しに回す
                     Export();
                     return false;
                 case EditSaveFailure.BadFileName:
@@ -834,7 +834,7 @@ internal sealed class EditorForm : Form
             Shown += (_, _) => _ = HidePersonalInfoAsync();
     }
 
-    /// <summary>文字から個人情報らしい箇所を見つけ、人が確かめて選んだものを塗りつぶす（DESIGN §13.1）。
+    /// <summary>文字から個人情報らしい箇所を見つけ、人が確かめて選んだものを塗りつぶす。
     ///
     /// 読み取れなかった文字（小さい文字・画像の中の文字・手書き）は見つけられない。</summary>
     private async Task HidePersonalInfoAsync()
@@ -864,7 +864,7 @@ internal sealed class EditorForm : Form
         IReadOnlyList<SensitiveFinding> found;
         try
         {
-            // 判定は隠す注釈だけを乗せた見た目で行う（DESIGN §13.1）。
+            // 判定は隠す注釈だけを乗せた見た目で行う。
             // 仕上げ（枠・余白など）は外す。前に塗った箇所は見つけ直さない
             var forScan = doc with
             {
@@ -961,12 +961,12 @@ internal sealed class EditorForm : Form
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ExternalException)
         {
-            // 失敗ははっきり知らせる（DESIGN §6.1）
+            // 失敗ははっきり知らせる
             MessageBox.Show(this, "書き出せませんでした: " + ex.Message, "書き出し", MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
     }
 
-    // --- 文字起こし（端末内で実行される OCR・DESIGN §4.7）---
+    // --- 文字起こし（端末内で実行される OCR）---
 
     private async Task RunOcrAsync()
     {
@@ -988,7 +988,7 @@ internal sealed class EditorForm : Form
                 MessageBox.Show(this, "文字を見つけられませんでした。", "文字を読む", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
-            // 読んだ文字はライブラリの検索対象になる。今の版に結びつける（DESIGN §4.3）
+            // 読んだ文字はライブラリの検索対象になる。今の版に結びつける
             _services.Library.Write(db => db.SaveOcr(_row.Cid, _row.CurrentVersion, result.Language, "Windows.Media.Ocr",
                 result.Text, result.WordsJson, DateTimeOffset.Now));
             using var dlg = new TextResultDialog("読み取った文字", result.Text,
@@ -1006,7 +1006,7 @@ internal sealed class EditorForm : Form
     protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
     {
         if (_saving) return true;
-        // 文字入力中は、文字の入力を優先する（Ctrl+A はテキスト内の全選択 など。DESIGN §8.5）
+        // 文字入力中は、文字の入力を優先する（Ctrl+A はテキスト内の全選択 など）
         if (_canvas.IsEditingText || ActiveControl is TextBoxBase || ActiveControl is NumericUpDown)
             return base.ProcessCmdKey(ref msg, keyData);
 
@@ -1164,7 +1164,7 @@ internal sealed class EditorForm : Form
             e.Cancel = true; // 保存中は閉じない
             return;
         }
-        // 文字入力中のまま閉じても文字を取りこぼさない（DESIGN §8.5）
+        // 文字入力中のまま閉じても文字を取りこぼさない
         _canvas.CommitInline();
         if (_history.IsDirty
             && e.CloseReason is CloseReason.UserClosing or CloseReason.ApplicationExitCall or CloseReason.WindowsShutDown
@@ -1232,7 +1232,7 @@ internal sealed class EditorForm : Form
     {
         try
         {
-            // 開いただけではライブラリに何も書かない。表示は原本の実在するパスから（DESIGN §4.2）
+            // 開いただけではライブラリに何も書かない。表示は原本の実在するパスから
             var original = services.Library.Read(db => db.GetOriginal(row.Cid));
             string? path = original?.FullPath ?? FallbackPath(row) ?? row.ImagePath;
             if (path is null || !File.Exists(path))
@@ -1244,7 +1244,7 @@ internal sealed class EditorForm : Form
             var px = ImageConvert.Load(path);
             string? sha = original is null ? null : Convert.ToHexString(original.Sha256).ToLowerInvariant();
 
-            // 直近の注釈ファイルを版の記録から開く（無ければ注釈なし。DESIGN §4.3 / §12.2）
+            // 直近の注釈ファイルを版の記録から開く（無ければ注釈なし）
             EditDocument doc;
             var annFile = row.CurrentVersion > 1 ? services.Library.Read(db => db.GetEditDoc(row.Cid, row.CurrentVersion)) : null;
             if (annFile is not null && File.Exists(annFile.FullPath))

@@ -7,11 +7,11 @@ using Capture.Domain;
 using Capture.Imaging;
 using Capture.Workflow;
 
-/// <summary>一覧の表示モード。C-8</summary>
+/// <summary>一覧の表示モード。</summary>
 public enum GridView { Tile, List }
 
 /// <summary>
-/// キャプチャのサムネイル一覧。D-2〜D-4, D-10
+/// キャプチャのサムネイル一覧。
 /// 大量アイテムでも UI が詰まらないよう、表示範囲（仮想化）だけを描くのがポイント。
 /// </summary>
 internal sealed class ThumbnailGrid : Control
@@ -99,7 +99,7 @@ internal sealed class ThumbnailGrid : Control
 
     public void SetItems(IReadOnlyList<CaptureRow> items)
     {
-        // 選択を保つ（C-1 再生成のあとも同じものが選ばれたままになる）
+        // 選択を保つ（再生成のあとも同じものが選ばれたままになる）
         var currentCid = _focus >= 0 && _focus < _items.Count ? (long?)_items[_focus].Cid : null;
         _items = items;
 
