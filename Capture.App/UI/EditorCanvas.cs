@@ -725,7 +725,7 @@ sealed class EditorCanvas : Control
         _inlineFont?.Dispose();
         // The font is sized in client pixels, at least 8, so the edit box matches the zoomed
         // rendering.
-        _inlineFont = new Font("Yu Gothic UI", (float)Math.Max(8, size * Zoom),
+        _inlineFont = new Font(AnnotationRenderer.AnnotationFont, (float)Math.Max(8, size * Zoom),
             bold ? FontStyle.Bold : FontStyle.Regular, GraphicsUnit.Pixel);
         var box = new TextBox
         {

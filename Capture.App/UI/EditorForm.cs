@@ -911,7 +911,7 @@ internal sealed class EditorForm : Form
         if (boxes.Count == 0) return;
         var current = _canvas.Doc;
         int adding = boxes.Count;
-        if (current.Items.Count + adding > 10000)
+        if (current.Items.Count + adding > EditDocument.MaxItems)
         {
             MessageBox.Show(this, "注釈の数が上限に達するため、塗りつぶせません。", "個人情報を隠す",
                 MessageBoxButtons.OK, MessageBoxIcon.Warning);
