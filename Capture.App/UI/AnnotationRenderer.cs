@@ -264,7 +264,7 @@ internal static class AnnotationRenderer
             {
                 using var sh = new SolidBrush(Color.FromArgb(10, 0, 0, 0));
                 var r = Rectangle.Inflate(imgRect, 8 - i, 8 - i); r.Offset(0, 4);
-                using var p = FlatButton.RoundedRect(r, (int)(fin.CornerRadius + (8 - i)));
+                using var p = FlatButton.RoundedRect(r, fin.CornerRadius + (8 - i));
                 g.FillPath(sh, p);
             }
         using var outerPath = FlatButton.RoundedRect(imgRect, fin.CornerRadius);

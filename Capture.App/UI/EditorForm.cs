@@ -663,9 +663,9 @@ internal sealed class EditorForm : Form
             }
 
             var fin = _canvas.Doc.Finish;
-            _numPadding.Value = (decimal)Math.Clamp(fin.Padding, 0, 200);
-            _numBorder.Value = (decimal)Math.Clamp(fin.Border, 0, 30);
-            _numRadius.Value = (decimal)Math.Clamp(fin.CornerRadius, 0, 80);
+            _numPadding.Value = Math.Clamp(fin.Padding, 0, 200);
+            _numBorder.Value = Math.Clamp(fin.Border, 0, 30);
+            _numRadius.Value = Math.Clamp(fin.CornerRadius, 0, 80);
             _chkShadow.Checked = fin.Shadow;
         }
         finally
