@@ -247,9 +247,9 @@ sealed class EditorCanvas : Control
         var box = ToClient(crop);
         using var dim = new SolidBrush(Color.FromArgb(140, 0, 0, 0));
         // Everything in the image outside the crop box is dimmed.
-        using var path = new Region(dest);
-        path.Exclude(box);
-        g.FillRegion(dim, path);
+        using var region = new Region(dest);
+        region.Exclude(box);
+        g.FillRegion(dim, region);
         using var pen = new Pen(Color.White, 2f);
         g.DrawRectangle(pen, box.X, box.Y, box.Width, box.Height);
         var label = $"{(int)Math.Round(crop.Width)} × {(int)Math.Round(crop.Height)}";

@@ -699,10 +699,10 @@ internal sealed class EditorForm : Form
     {
         var doc = _canvas.Doc;
         var r = doc.ImageArea;
-        var (out_w, out_h) = doc.OutputSize;
+        var (outW, outH) = doc.OutputSize;
         var sb = new System.Text.StringBuilder();
         sb.Append($"画像 {r.Width} × {r.Height}");
-        if (out_w != r.Width || out_h != r.Height) sb.Append($"（仕上げ後 {out_w} × {out_h}）");
+        if (outW != r.Width || outH != r.Height) sb.Append($"（仕上げ後 {outW} × {outH}）");
         sb.Append($"　注釈 {doc.Items.Count} 個");
         if (_canvas.Selection.Count > 0) sb.Append($"　選択 {_canvas.Selection.Count} 個");
         sb.Append($"　版 {_row.CurrentVersion}");

@@ -248,16 +248,16 @@ internal sealed class GuideDialog : ThemedDialog
                     s.Row.SourceApp ?? "", original?.FileName ?? s.Row.FileName ?? "", hash, png, buffer.Width, buffer.Height, ""));
             }
             var created = DateTime.Now;
-            var path2 = dialog.FileName;
-            if (_pptx.Checked) File.WriteAllBytes(path2, SlideDeckBuilder.BuildPptx(title, built, created));
-            else if (_xlsx.Checked) File.WriteAllBytes(path2, EvidenceWorkbook.Build(title, evidence, created, _sheetPerItem.Checked ? EvidenceLayout.SheetPerItem : EvidenceLayout.Single));
-            else if (_html.Checked) File.WriteAllText(path2, GuideBuilder.BuildHtml(title, built, created), new System.Text.UTF8Encoding(false));
-            else File.WriteAllBytes(path2, GuideBuilder.BuildDocx(title, built, created));
+            var outputPath = dialog.FileName;
+            if (_pptx.Checked) File.WriteAllBytes(outputPath, SlideDeckBuilder.BuildPptx(title, built, created));
+            else if (_xlsx.Checked) File.WriteAllBytes(outputPath, EvidenceWorkbook.Build(title, evidence, created, _sheetPerItem.Checked ? EvidenceLayout.SheetPerItem : EvidenceLayout.Single));
+            else if (_html.Checked) File.WriteAllText(outputPath, GuideBuilder.BuildHtml(title, built, created), new System.Text.UTF8Encoding(false));
+            else File.WriteAllBytes(outputPath, GuideBuilder.BuildDocx(title, built, created));
             AppLog.Info("guide", $"作成 {ext} steps={built.Count}");
             DialogResult = DialogResult.OK;
             Close();
             // The file is revealed only after the dialog has closed.
-            Shell.Reveal(path2);
+            Shell.Reveal(outputPath);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or OutOfMemoryException or System.Runtime.InteropServices.ExternalException)
         {
