@@ -475,7 +475,7 @@ sealed class EditorCanvas : Control
         var st = Style;
         var fill = st.Fill switch { FillStyle.Soft => st.Color.WithAlpha(60), FillStyle.Solid => st.Color, _ => ArgbColor.Transparent };
         var box = new RectD(p.X, p.Y, 0, 0);
-        AnnotationItem? item = _tool switch
+        return _tool switch
         {
             EditorTool.Arrow => new LineItem { X1 = p.X, Y1 = p.Y, X2 = p.X, Y2 = p.Y,
                 Head = st.Head == LineHead.None ? LineHead.End : st.Head, Stroke = st.Color, Width = st.Width, Dashed = st.Dashed },
@@ -492,7 +492,6 @@ sealed class EditorCanvas : Control
             EditorTool.Redact => new RedactItem { Rect = box, Color = st.Color == Palette.Red ? Palette.Ink : st.Color },
             _ => null,
         };
-        return item;
     }
 
     protected override void OnMouseMove(MouseEventArgs e)
