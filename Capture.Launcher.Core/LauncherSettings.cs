@@ -4,8 +4,8 @@ using System.Text.Json.Nodes;
 namespace Capture.Launcher.Core;
 
 /// <summary>
-/// ランチャーのUI状態（Step 2: launcher-settings.json）。チェックサムせず平文（案A.4）。
-/// 保存形状は案A.4 の例に一致。欠損・型違い・不明キーは既定値へ正規化して読む（G4）。
+/// ランチャーのUI状態（launcher-settings.json）。チェックサムせず平文。
+/// 欠損・型違い・不明キーは既定値へ正規化して読む。
 /// </summary>
 public sealed class LauncherSettings
 {
@@ -150,7 +150,7 @@ public sealed class LauncherSettings
         }).ToArray()),
     };
 
-    /// <summary>JSON読込: フィールド型違い・範囲外・不明キーは既定値へ正規化（G4）。</summary>
+    /// <summary>JSON読込: フィールド型違い・範囲外・不明キーは既定値へ正規化。</summary>
     public static LauncherSettings FromJson(JsonObject o)
     {
         var def = new LauncherSettings();

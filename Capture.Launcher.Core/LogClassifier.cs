@@ -2,7 +2,7 @@ namespace Capture.Launcher.Core;
 
 /// <summary>
 /// 出力の色付け分類: stderrは失敗。stdoutは区切り線=──、失敗相当=失敗/退避/エラー/[NG]、
-/// 完了相当=完了/[OK]。それ以外は通常（案A.3）。
+/// 完了相当=完了/[OK]。それ以外は通常。
 /// </summary>
 public static class LogClassifier
 {

@@ -3,7 +3,7 @@ using System.Text.Json.Nodes;
 namespace Capture.Launcher.Core;
 
 /// <summary>
-/// プリセットの型付き適用（案A.5: 不正な値は現在値のまま）と、現在値との一致判定。
+/// プリセットの型付き適用（不正な値は現在値のまま）と、現在値との一致判定。
 /// </summary>
 public static class Presets
 {
@@ -28,7 +28,7 @@ public static class Presets
         public string Key => BuiltInPrefix + Name;
     }
 
-    /// <summary>計測プリセットの組み込み4件（案A.5）。文言はユーザーに説明する向き。</summary>
+    /// <summary>計測プリセットの組み込み4件。文言はユーザーに説明する向き。</summary>
     public static readonly IReadOnlyList<BuiltIn> BenchBuiltIns = new[]
     {
         new BuiltIn("おまかせ計測", "ツール既定のまま計測します", "all", 10, "up", "fastest"),
@@ -37,7 +37,7 @@ public static class Presets
         new BuiltIn("高圧縮で計測", "ファイルを小さくする条件で測ります", "all", 10, "sub", "optimal"),
     };
 
-    /// <summary>案A.5: 保存時点の現在UI値をvaluesへ。</summary>
+    /// <summary>保存時点の現在UI値をvaluesへ。</summary>
     public static Dictionary<string, JsonNode?> ToValues(BenchOptions b) => new()
     {
         ["method"] = b.Method,
