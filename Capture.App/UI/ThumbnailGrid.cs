@@ -2,6 +2,7 @@ namespace Capture.App.UI;
 
 using System.Drawing.Drawing2D;
 using Capture.App.Core;
+using Capture.App.Native;
 using Capture.Data;
 using Capture.Domain;
 using Capture.Imaging;
@@ -497,7 +498,7 @@ internal sealed class ThumbnailGrid : Control
     {
         base.OnMouseWheel(e);
         if (!_scroll.Enabled) return;
-        int v = _scroll.Value - e.Delta * (int)(48 * S) / 120;
+        int v = _scroll.Value - e.Delta * (int)(48 * S) / Win32.WHEEL_DELTA;
         // A wheel notch reports a Delta of 120 and scrolls 48*S pixels, so at 144 DPI one notch
         // down moves 72 pixels. The upper bound is Maximum - LargeChange + 1, the highest value a
         // scroll bar reaches through its own UI.
