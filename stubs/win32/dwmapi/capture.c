@@ -1,4 +1,4 @@
-/* Stand-in for dwmapi.dll (007 ScreenCapture): there is no desktop compositor here, so
+/* Stand-in for dwmapi.dll (Capture.App ScreenCapture): there is no desktop compositor here, so
    DwmGetWindowAttribute fails (E_FAIL) and the caller keeps GetWindowRect and treats the window as not cloaked.
    Build: gcc -shared -fPIC -o libdwmapi.dll.so *.c */
 #include <stdint.h>

@@ -1,4 +1,4 @@
-/* Stand-in for dxgi.dll on Linux, for capture-poc (005): there is no DXGI adapter here, so
+/* Stand-in for dxgi.dll on Linux, for capture-poc: there is no DXGI adapter here, so
    CreateDXGIFactory1 answers DXGI_ERROR_UNSUPPORTED and the WGC and DDA paths fail on their first attempt. */
 #include <stdint.h>
 

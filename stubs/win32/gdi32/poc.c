@@ -1,4 +1,4 @@
-/* Stand-in for gdi32.dll on Linux, for capture-poc (005): memory DCs, 32-bit top-down DIB sections and a
+/* Stand-in for gdi32.dll on Linux, for capture-poc: memory DCs, 32-bit top-down DIB sections and a
    BitBlt from the screen DC that paints a fixed test picture (a desktop-like gradient with window-like
    panels; alpha 0 as on a real screen) in screen coordinates. */
 #include <stdint.h>

@@ -1,4 +1,4 @@
-/* Stand-in for kernel32.dll on Linux, for capture-poc (005): GetCurrentThreadId (the Linux thread id, the
+/* Stand-in for kernel32.dll on Linux, for capture-poc: GetCurrentThreadId (the Linux thread id, the
    same one the user32 stand-in's message queue uses). */
 #include <stdint.h>
 #include <sys/syscall.h>

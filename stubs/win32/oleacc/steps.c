@@ -1,4 +1,4 @@
-/* Stand-in for oleacc.dll (007 UiAccess, step recording): there is no accessibility service here, so
+/* Stand-in for oleacc.dll (Capture.App UiAccess, step recording): there is no accessibility service here, so
    AccessibleObjectFromPoint finds no element (E_FAIL) and a step is described from its click alone.
    Build: gcc -shared -fPIC -o liboleacc.dll.so *.c */
 #include <stdint.h>

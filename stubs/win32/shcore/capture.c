@@ -1,4 +1,4 @@
-/* Stand-in for shcore.dll (007 ScreenCapture): GetDpiForMonitor answers 96 DPI (scale 1) for every monitor,
+/* Stand-in for shcore.dll (Capture.App ScreenCapture): GetDpiForMonitor answers 96 DPI (scale 1) for every monitor,
    as the X server here has no per-monitor scale. Build: gcc -shared -fPIC -o libshcore.dll.so *.c */
 #include <stdint.h>
 

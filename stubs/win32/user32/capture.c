@@ -1,4 +1,4 @@
-/* Stand-in for the user32.dll functions of the capture modes (007 ScreenCapture, ScrollCaptureSession):
+/* Stand-in for the user32.dll functions of the capture modes (Capture.App ScreenCapture, ScrollCaptureSession):
    EnumWindows, IsWindowVisible, GetWindowLongW (GWL_EXSTYLE), GetWindowTextW, GetWindowThreadProcessId,
    GetWindowRect, GetForegroundWindow, MonitorFromPoint and mouse_event (wheel only).
    Answered from the X server (DISPLAY): an HWND is a top-level X window (a child of the root window),

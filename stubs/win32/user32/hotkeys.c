@@ -1,4 +1,4 @@
-/* Stand-in for the user32.dll hotkey functions (007 HotkeyManager): RegisterHotKey and UnregisterHotKey.
+/* Stand-in for the user32.dll hotkey functions (Capture.App HotkeyManager): RegisterHotKey and UnregisterHotKey.
    A hotkey is a passive key grab on the X server's root window (DISPLAY). A gesture this process has
    registered already, or one that another X client has grabbed, is refused with
    ERROR_HOTKEY_ALREADY_REGISTERED (1409, left in errno, which Mono reports as the last Win32 error).

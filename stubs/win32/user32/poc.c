@@ -1,4 +1,4 @@
-/* Stand-in for user32.dll on Linux, for capture-poc (005): SetProcessDpiAwarenessContext, GetDC/ReleaseDC
+/* Stand-in for user32.dll on Linux, for capture-poc: SetProcessDpiAwarenessContext, GetDC/ReleaseDC
    (the screen DC is the handle 1), one 1920x1080 monitor, the handle 1, named \\.\DISPLAY1
    (EnumDisplayMonitors, GetMonitorInfoW; GetCursorPos at its centre; MonitorFromPoint is in capture.c)
    and a per-thread message queue (PostThreadMessageW, GetMessageW; msg.time is the post time on the clock

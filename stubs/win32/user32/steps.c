@@ -1,4 +1,4 @@
-/* Stand-in for the user32.dll functions of the step recorder (007 StepRecorder): SetWindowsHookExW
+/* Stand-in for the user32.dll functions of the step recorder (Capture.App StepRecorder): SetWindowsHookExW
    (WH_MOUSE_LL only), UnhookWindowsHookEx, CallNextHookEx, TranslateMessage, DispatchMessageW,
    GetDoubleClickTime, GetSystemMetrics (the double-click rectangle only), WindowFromPoint, GetAncestor
    and GetClassNameW. Answered from the X server (DISPLAY); an HWND is an X window, as in capture.c.
