@@ -20,12 +20,12 @@ public static class StagingRecovery
         }
         var snapshot = new List<Leftover>();
         CaptureFileName? parsed = null;
-        foreach (var path in Directory.EnumerateFiles(stagingDirectory, "*.partial"))
+        foreach (var path in Directory.EnumerateFiles(stagingDirectory, "*" + CaptureSaver.PartialSuffix))
         {
             var file = Path.GetFileName(path);
             // The search pattern only matches names ending in .partial, so trimming leaves the
             // stem: "x.partial" gives "x".
-            var stem = file[..^".partial".Length];
+            var stem = file[..^CaptureSaver.PartialSuffix.Length];
             // Names that do not parse are still listed as Unknown with a null Name, so no file is
             // silently skipped.
             if (!CaptureFileName.TryParse(stem, out parsed) || parsed is null)
